@@ -1,4 +1,4 @@
-namespace ATV71Dtm.Drive.DeviceServices.Common.ParametersManagerTools
+namespace ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager
 {
 	/// <summary>
 	/// Type des sécurisations.

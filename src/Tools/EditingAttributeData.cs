@@ -6,7 +6,6 @@ using ParametersManager.Valorizations.Attributes;
 using log4net;
 
 using ArchitectureLayer.Architecture;
-using ArchitectureLayer.Storage.DtmDataStorage;
 
 using ATV71Dtm.Services.Common.Common.DtmStorage;
 using ATV71Dtm.Services.Common.Common.DataStorageTools;

@@ -1,0 +1,136 @@
+// Stand-in for the DTM framework's architecture layer (kernel, elements provider, services
+// manager): just enough of the host for the library's code to run outside it.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace ArchitectureLayer.Architecture
+{
+    /// <summary>The host of one device type manager: its elements and its services.</summary>
+    public interface IKernel
+    {
+        string DomainId { get; }
+        IElementsProvider ElementsProvider { get; }
+        IServicesManager ServicesManager { get; }
+    }
+
+    public interface IElementsProvider
+    {
+        void RegisterElement(string id, object element);
+        bool ContainsElement(string id);
+        object GetElement(string id);
+        T GetElement<T>(string id) where T : class;
+        IList<T> GetElements<T>() where T : class;
+    }
+
+    public interface IServicesManager
+    {
+        void RegisterSynchronousService(string id, ISynchronousInternalService service);
+        bool SynchronousServiceRegistered(string id);
+        object[] ExecuteInternalService(string id, params object[] args);
+        void NotifyEvent(string name, object payload);
+        void NotifyError(ArchitectureLayer.Services.ErrorLevel level, string message);
+    }
+
+    /// <summary>A service the services manager runs by id.</summary>
+    public interface ISynchronousInternalService
+    {
+        object[] Execute(params object[] args);
+    }
+
+    public class Kernel : IKernel, IElementsProvider, IServicesManager
+    {
+        private readonly Dictionary<string, object> elements = new Dictionary<string, object>();
+        private readonly Dictionary<string, ISynchronousInternalService> services = new Dictionary<string, ISynchronousInternalService>();
+
+        /// <summary>Events and errors notified to the host, in order, for a caller to read back.</summary>
+        public readonly List<KeyValuePair<string, object>> NotifiedEvents = new List<KeyValuePair<string, object>>();
+        public readonly List<KeyValuePair<ArchitectureLayer.Services.ErrorLevel, string>> NotifiedErrors = new List<KeyValuePair<ArchitectureLayer.Services.ErrorLevel, string>>();
+
+        /// <summary>Raised for each notified event, on the notifier's thread.</summary>
+        public event Action<string, object> EventNotified;
+
+        public Kernel(string domainId)
+        {
+            DomainId = domainId;
+        }
+
+        public string DomainId { get; private set; }
+        public IElementsProvider ElementsProvider { get { return this; } }
+        public IServicesManager ServicesManager { get { return this; } }
+
+        public void RegisterElement(string id, object element)
+        {
+            lock (elements) { elements[id] = element; }
+        }
+
+        public bool ContainsElement(string id)
+        {
+            lock (elements) { return id != null && elements.ContainsKey(id); }
+        }
+
+        public object GetElement(string id)
+        {
+            object element;
+            lock (elements) { return id != null && elements.TryGetValue(id, out element) ? element : null; }
+        }
+
+        public T GetElement<T>(string id) where T : class
+        {
+            return GetElement(id) as T;
+        }
+
+        public IList<T> GetElements<T>() where T : class
+        {
+            lock (elements) { return elements.Values.OfType<T>().ToList(); }
+        }
+
+        public void RegisterSynchronousService(string id, ISynchronousInternalService service)
+        {
+            lock (services) { services[id] = service; }
+        }
+
+        public bool SynchronousServiceRegistered(string id)
+        {
+            lock (services) { return services.ContainsKey(id); }
+        }
+
+        public object[] ExecuteInternalService(string id, params object[] args)
+        {
+            ISynchronousInternalService service;
+            lock (services)
+            {
+                if (!services.TryGetValue(id, out service))
+                {
+                    return null;
+                }
+            }
+            return service.Execute(args);
+        }
+
+        public void NotifyEvent(string name, object payload)
+        {
+            lock (NotifiedEvents) { NotifiedEvents.Add(new KeyValuePair<string, object>(name, payload)); }
+            Action<string, object> handler = EventNotified;
+            if (handler != null)
+            {
+                handler(name, payload);
+            }
+        }
+
+        public void NotifyError(ArchitectureLayer.Services.ErrorLevel level, string message)
+        {
+            lock (NotifiedErrors) { NotifiedErrors.Add(new KeyValuePair<ArchitectureLayer.Services.ErrorLevel, string>(level, message)); }
+        }
+    }
+}
+
+namespace ArchitectureLayer.Services
+{
+    public enum ErrorLevel
+    {
+        Warning,
+        NonBlocking,
+        HardError,
+    }
+}
