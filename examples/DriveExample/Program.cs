@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 
+using ATV71Dtm.Drive.DeviceServices.Common.Tools;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager;
 using DriveStandIn;
 using ParametersManager.Valorizations.Attributes;
@@ -16,6 +18,7 @@ namespace DriveExample
         {
             DriveHost host = new DriveHost();
             ShowParameterModel(host);
+            UseTheDriveLink(host);
             return 0;
         }
 
@@ -31,6 +34,23 @@ namespace DriveExample
                     ParametersManagerTools._GetDataByteSize(value.DataType),
                     ParametersManagerTools._IsSignedData(value.DataType) ? "signed" : "unsigned");
             }
+        }
+
+        private static void UseTheDriveLink(DriveHost host)
+        {
+            Console.WriteLine("== Drive link");
+            ServiceTools tools = host.ServiceTools;
+            Console.WriteLine("drive active configuration: {0}", ConfigurationTools._GetDriveActiveConfiguration(tools, tools.ParametersManager));
+            Console.WriteLine("drive configuration mode: {0}", ConfigurationTools._GetDriveConfigurationMode(tools, tools.ParametersManager));
+
+            ServiceTools.ConnectionManagerTool session = new ServiceTools.ConnectionManagerTool(tools, LockStates.WriteParameters);
+            Console.WriteLine("connect and lock: {0}", session.Connect());
+            string ram = "MDL#" + ConstantValues._DriveParametersModelId + "|CFG#" + ConstantValues._DriveParametersRamConfigurationId;
+            Console.WriteLine("read ACC: {0}", tools.ReadFunctions(new List<string> { "ACC" }, ram)["ACC"]);
+            Console.WriteLine("write ACC 75: {0}", tools.WriteFunctions(new List<string> { "ACC" }, new List<ushort> { 75 }, ram));
+            Console.WriteLine("read ACC back: {0}", tools.ReadFunctions(new List<string> { "ACC" }, ram)["ACC"]);
+            Console.WriteLine("disconnect: {0}", session.Disconnect());
+            Console.WriteLine("save configuration in EEPROM: {0}", ConfigurationTools._SaveCurrentConfigurationInEeprom(tools, tools.ParametersManager));
         }
     }
 }

@@ -1,7 +1,7 @@
 using System;
 using ArchitectureLayer.Architecture;
 
-using Common.Components;
+using DataStorageTools = ATV71Dtm.Services.Common.Common.DataStorageTools;
 using DD.ProtMgr.Architecture;
 
 using ATV71Dtm.Services.Common.Common;
@@ -166,7 +166,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
         public object GetDtmDataWithCreate(string dataId, IDataParameterLessCreator dataCreator)
         {
             object data = null;
-            object[] result = kernel.ServicesManager.ExecuteInternalService("DtmStorage", TransferType.GetData, dataId, dataCreator);
+            object[] result = kernel.ServicesManager.ExecuteInternalService("DtmStorage", TransferType.GetWithCreate, dataId, dataCreator);
             if (result != null && result.Length > 0)
             {
                 data = result[_ResultDtmStorageServiceReturnIndex];

@@ -3,7 +3,7 @@ using System.Globalization;
 
 using ArchitectureLayer.Architecture;
 
-using ATV71Dtm.Services.Common.Common;
+using ATV71Dtm.Services.Common.Common.DataStorageTools;
 
 using ParametersManager.Architecture;
 using ParametersManager.Valorizations;

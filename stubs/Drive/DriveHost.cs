@@ -1,35 +1,89 @@
 // Stand-in for the host's setup of a drive device type manager: it builds the kernel of domain
-// "ATV71", registers the DtmStorage service and loads the parameter models from Data/.
+// "ATV71", registers the DtmStorage service, loads the parameter models from Data/, puts the
+// drive device below the system device, and connects the drive DTM's tools to a simulated drive.
+using System;
+using System.Globalization;
 using System.IO;
 
 using ArchitectureLayer.Architecture;
-using ParametersManager.Architecture;
-
+using ATV71Dtm.Drive.DeviceServices.Common.Tools;
+using ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager;
+using ATV71Dtm.Services.Common.Common;
 using ATV71Dtm.Services.Common.Common.DtmStorage;
+using DD.ProtMgr.Architecture;
+using DD.SysDev.Architecture;
+using ParametersManager.Architecture;
+using ParametersManager.Valorizations.Attributes;
+using ParametersManager.Valorizations.Parameters;
+using Ps2ParametersManager;
 
 namespace DriveStandIn
 {
     public class DriveHost
     {
         public const string DomainId = "ATV71";
+        public const string DriveSlotId = "Drive";
         public const string DriveParametersManagerId = DomainId + "#DEV#Drive#DeviceModule.CD.ParameterModel";
         public const string EnvironmentParametersManagerId = DomainId + "#SystemDeviceModule#SystemDeviceModule.CD.ExtraData.ParameterModel";
 
         public readonly Kernel Kernel = new Kernel(DomainId);
-        public readonly ParametersManagerBrick DriveParametersManager;
+        public readonly Ps2ParametersManagerBrick DriveParametersManager;
         public readonly ParametersManagerBrick EnvironmentParametersManager;
+        public readonly SimulatedDrive Drive = new SimulatedDrive();
+        public readonly ProtocolsManagerBrick ProtocolsManager = new ProtocolsManagerBrick();
+        public readonly DeviceBrick SystemDevice;
+        public readonly DeviceBrick DriveDevice;
+        public readonly DriveServiceTools ServiceTools;
+        public readonly DriveConnectionTools ConnectionTools;
 
         public DriveHost()
         {
             Kernel.RegisterSynchronousService(DtmStorage._ServiceId, new DtmStorage());
-            DriveParametersManager = LoadParametersManager(new ParametersManagerBrick(DriveParametersManagerId), "DriveParameters.txt");
+            DriveParametersManager = LoadParametersManager(new Ps2ParametersManagerBrick(DriveParametersManagerId), "DriveParameters.txt");
             EnvironmentParametersManager = LoadParametersManager(new ParametersManagerBrick(EnvironmentParametersManagerId), "Environment.txt");
+
+            SystemDevice = new DeviceBrick(Kernel, "System", EnvironmentParametersManager, ProtocolsManager);
+            DriveDevice = new DeviceBrick(Kernel, DriveSlotId, DriveParametersManager, ProtocolsManager);
+            SystemDevice.AddSubDevice(DriveDevice);
+
+            foreach (IParameter parameter in DriveParametersManager.GetModel("DeviceParameters").GetConfiguration("RAM").GetParameters())
+            {
+                IAttribute address = parameter.GetAttribute("mbAddress");
+                IAttribute value = parameter.GetAttribute("Value");
+                if (address != null)
+                {
+                    string hex = ATV71Dtm.Drive.DeviceServices.Common.Tools.ServiceTools._ConvertValueToHexadecimalString(value.AsObject(), value.DataType);
+                    hex = hex.Substring(hex.Length - 4 * ParametersManagerTools._GetDataWordSize(value.DataType));
+                    for (int word = 0; word < hex.Length / 4; word++)
+                    {
+                        Drive.SetRegister((ushort)((ushort)address.AsObject() + word), ushort.Parse(hex.Substring(4 * word, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture));
+                    }
+                }
+            }
+            using (StreamReader reader = new StreamReader(DataPath("DriveRegisters.txt")))
+            {
+                Drive.LoadRegisters(reader);
+            }
+
+            ServiceTools = CreateServiceTools(null);
+            Kernel.ServicesManager.ExecuteInternalService(DtmStorage._ServiceId, TransferType.Store, GlobalServiceToolsAccessor._GlobalServiceToolsDataId, ServiceTools, true);
+            ConnectionTools = new DriveConnectionTools(Kernel, ProtocolsManager, Drive);
+        }
+
+        /// <summary>A ServiceTools of the drive device on the simulated drive.</summary>
+        public DriveServiceTools CreateServiceTools(ServiceTools.IExternalContext externalContext)
+        {
+            return new DriveServiceTools(DriveDevice, Drive, externalContext);
+        }
+
+        private static string DataPath(string dataFileName)
+        {
+            return Path.Combine(Path.GetDirectoryName(typeof(DriveHost).Assembly.Location), "Data", dataFileName);
         }
 
         private T LoadParametersManager<T>(T parametersManager, string dataFileName) where T : ParametersManagerBrick
         {
-            string dataPath = Path.Combine(Path.GetDirectoryName(typeof(DriveHost).Assembly.Location), "Data", dataFileName);
-            using (StreamReader reader = new StreamReader(dataPath))
+            using (StreamReader reader = new StreamReader(DataPath(dataFileName)))
             {
                 parametersManager.Load(reader);
             }

@@ -518,9 +518,19 @@ namespace ParametersManager.Valorizations.Groups
         {
         }
 
+        private readonly List<IParameter> members = new List<IParameter>();
+
+        /// <summary>The group's parameters: its own, then the members it names from its configuration.</summary>
         public IList<IParameter> GetParameters()
         {
-            return ChildrenOf<IParameter>(ElementPath._ParameterNode);
+            List<IParameter> parameters = ChildrenOf<IParameter>(ElementPath._ParameterNode).ToList();
+            lock (members) { parameters.AddRange(members); }
+            return parameters;
+        }
+
+        public void AddMember(IParameter parameter)
+        {
+            lock (members) { members.Add(parameter); }
         }
 
         public IList<IGroup> GetSubgroups()
@@ -606,20 +616,34 @@ namespace ParametersManager.Valorizations.Model
 
 namespace ParametersManager.Architecture
 {
+    /// <summary>What a device sees of its parameters manager.</summary>
+    public interface IParametersManagerPort
+    {
+        IElement GetElement(string relativePath);
+        IModel GetModel(string modelId);
+        IList<IModel> GetModels();
+    }
+
     /// <summary>
     /// A parameters manager: its models, reached by paths relative to it. <see cref="Load"/> fills
     /// them from lines "path [name:type=value ...]", where path is relative
     /// ("MDL#m|CFG#c|PRM#p"), missing nodes are created, and type is UInt16, Int16, UInt32, Int32,
     /// Register&lt;T&gt;, Mixed&lt;T&gt;, Text, Boolean, Object or Enum&lt;T&gt;(CODE=n,...);
-    /// a value may be quoted. Empty lines and lines starting with "//" are skipped.
+    /// a value may be quoted. On a group, "members=A,B" adds the parameters A and B of its
+    /// configuration to it. Empty lines and lines starting with "//" are skipped.
     /// </summary>
-    public class ParametersManagerBrick
+    public class ParametersManagerBrick : IParametersManagerPort
     {
+        private const string _MembersToken = "members=";
+        /// <summary>The port handed to devices: the brick itself.</summary>
+        public readonly IParametersManagerPort parameterManagerPort;
+
         private readonly List<Model> models = new List<Model>();
 
         public ParametersManagerBrick(string id)
         {
             Id = id;
+            parameterManagerPort = this;
         }
 
         public string Id { get; private set; }
@@ -683,6 +707,19 @@ namespace ParametersManager.Architecture
                 Element element = GetOrAddElement(tokens[0]);
                 foreach (string token in tokens.Skip(1))
                 {
+                    if (token.StartsWith(_MembersToken, StringComparison.Ordinal))
+                    {
+                        IElement configuration = element;
+                        while (!(configuration is IConfiguration))
+                        {
+                            configuration = configuration.Parent;
+                        }
+                        foreach (string parameterId in token.Substring(_MembersToken.Length).Split(','))
+                        {
+                            ((Group)element).AddMember(((IConfiguration)configuration).GetParameter(parameterId));
+                        }
+                        continue;
+                    }
                     int colon = token.IndexOf(':');
                     int equal = token.IndexOf('=', Math.Max(colon, token.IndexOf(')')) + 1);
                     IDataType dataType = ParseDataType(token.Substring(colon + 1, equal - colon - 1));

@@ -1,0 +1,180 @@
+// Stand-in for the drive itself: a simulated drive that keeps its parameters as 16-bit registers
+// by Modbus address, with a lock, three configurations (CNFS tells the active one), an EEPROM
+// save that keeps ETI busy for a while, and a link that can be cut off.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+using ATV71Dtm.Drive.DeviceServices.Common.Tools;
+
+namespace DriveStandIn
+{
+    public class SimulatedDrive
+    {
+        public const ushort CnfsAddress = 8402, CmiAddress = 8504, EtiAddress = 3206;
+        public const ushort CmiSaveFlag = 0x0002, EtiEepromAccessFlag = 0x0001;
+
+        private readonly object driveLock = new object();
+        private readonly Dictionary<ushort, ushort> registers = new Dictionary<ushort, ushort>();
+        private DateTime eepromAccessEnd = DateTime.MinValue;
+        private object lockId;
+        private int lockCount;
+
+        public SimulatedDrive()
+        {
+            IsReachable = true;
+            EepromAccessDuration = TimeSpan.FromMilliseconds(200);
+            LockedConfiguration = ConfigurationTools.ConfigurationId.No;
+        }
+
+        private bool isReachable;
+
+        /// <summary>False once the drive is cut off: it then answers nothing, and its watchdog drops the lock.</summary>
+        public bool IsReachable
+        {
+            get { lock (driveLock) { return isReachable; } }
+            set
+            {
+                lock (driveLock)
+                {
+                    isReachable = value;
+                    if (!value)
+                    {
+                        lockId = null;
+                        LockStates = LockStates.Read;
+                        LockedConfiguration = ConfigurationTools.ConfigurationId.No;
+                    }
+                }
+            }
+        }
+
+        /// <summary>How long ETI reports an EEPROM access after a save is asked through CMI.</summary>
+        public TimeSpan EepromAccessDuration { get; set; }
+
+        public LockStates LockStates { get; private set; }
+        public ConfigurationTools.ConfigurationId LockedConfiguration { get; private set; }
+        public object LockId { get { lock (driveLock) { return lockId; } } }
+
+        /// <summary>Reads "address=value" lines (decimal) into the registers.</summary>
+        public void LoadRegisters(TextReader reader)
+        {
+            string line;
+            while ((line = reader.ReadLine()) != null)
+            {
+                string[] parts = line.Split('=');
+                if (parts.Length == 2 && !line.StartsWith("//", StringComparison.Ordinal))
+                {
+                    SetRegister(ushort.Parse(parts[0].Trim()), unchecked((ushort)int.Parse(parts[1].Trim())));
+                }
+            }
+        }
+
+        /// <summary>Sets a register from the drive's side, whether reachable or not.</summary>
+        public void SetRegister(ushort address, ushort value)
+        {
+            lock (driveLock) { registers[address] = value; }
+        }
+
+        public ushort GetRegister(ushort address)
+        {
+            lock (driveLock)
+            {
+                ushort value;
+                registers.TryGetValue(address, out value);
+                if (address == EtiAddress && DateTime.UtcNow < eepromAccessEnd)
+                {
+                    value |= EtiEepromAccessFlag;
+                }
+                return value;
+            }
+        }
+
+        public bool HasRegister(ushort address)
+        {
+            lock (driveLock) { return registers.ContainsKey(address); }
+        }
+
+        /// <summary>A read over the link: null when the drive is cut off or has no such register.</summary>
+        public ushort? Read(ushort address)
+        {
+            if (!IsReachable || !HasRegister(address))
+            {
+                return null;
+            }
+            return GetRegister(address);
+        }
+
+        /// <summary>A write over the link, refused when cut off, unknown, or locked by another.</summary>
+        public bool Write(object writerLockId, ushort address, ushort value)
+        {
+            lock (driveLock)
+            {
+                if (!IsReachable || !registers.ContainsKey(address) || (lockId != null && !Equals(lockId, writerLockId)))
+                {
+                    return false;
+                }
+                if (address == CmiAddress && (value & CmiSaveFlag) != 0)
+                {
+                    eepromAccessEnd = DateTime.UtcNow + EepromAccessDuration;
+                    value = (ushort)(value & ~CmiSaveFlag);
+                }
+                registers[address] = value;
+                return true;
+            }
+        }
+
+        public ConfigurationTools.ConfigurationId ActiveConfiguration
+        {
+            get { return ConfigurationTools._GetActiveConfiguration(GetRegister(CnfsAddress)); }
+        }
+
+        /// <summary>Makes another configuration active (CNFS tells it).</summary>
+        public bool SwitchConfiguration(ConfigurationTools.ConfigurationId configuration)
+        {
+            if (!IsReachable || configuration < ConfigurationTools.ConfigurationId.Conf0 || configuration > ConfigurationTools.ConfigurationId.Conf2)
+            {
+                return false;
+            }
+            SetRegister(CnfsAddress, (ushort)configuration);
+            return true;
+        }
+
+        /// <summary>
+        /// Locks the drive for an owner (a new lock when <paramref name="ownerLockId"/> is null):
+        /// answers the lock id, or null when cut off or locked by another owner.
+        /// </summary>
+        public object Lock(object ownerLockId, LockStates lockStates, ConfigurationTools.ConfigurationId configuration)
+        {
+            lock (driveLock)
+            {
+                if (!IsReachable || (lockId != null && !Equals(lockId, ownerLockId)))
+                {
+                    return null;
+                }
+                if (lockId == null)
+                {
+                    lockId = ++lockCount;
+                }
+                LockStates = lockStates;
+                LockedConfiguration = configuration == ConfigurationTools.ConfigurationId.No ? ActiveConfiguration : configuration;
+                return lockId;
+            }
+        }
+
+        public bool Unlock(object ownerLockId)
+        {
+            lock (driveLock)
+            {
+                if (!IsReachable || lockId == null || !Equals(lockId, ownerLockId))
+                {
+                    return false;
+                }
+                lockId = null;
+                LockStates = LockStates.Read;
+                LockedConfiguration = ConfigurationTools.ConfigurationId.No;
+                return true;
+            }
+        }
+    }
+}

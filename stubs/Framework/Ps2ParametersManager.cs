@@ -1,0 +1,92 @@
+// Stand-in for the framework's multi-configuration parameters manager: the drive parameters of
+// the RAM configuration hold the values of the active configuration (Conf0 to Conf2); switching
+// the active configuration keeps the values of the former one and brings back those of the new.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using ParametersManager.Architecture;
+using ParametersManager.Valorizations;
+using ParametersManager.Valorizations.Attributes;
+using ParametersManager.Valorizations.Configurations;
+using ParametersManager.Valorizations.Model;
+
+namespace Ps2ParametersManager
+{
+    public interface IPs2ParametersManagerPort : IParametersManagerPort
+    {
+        bool SetActiveConfiguration(Ps2ParametersManagerBrick.eConfId configurationId);
+        Ps2ParametersManagerBrick.eConfId GetActiveConfiguration();
+    }
+
+    /// <summary>Tells the parameters manager whether a value change comes from an upload, and for which configuration.</summary>
+    public interface IGPInhibateGPUpdate
+    {
+        bool InhibateGPUpdate { get; }
+        Ps2ParametersManagerBrick.eConfId? ConfId { get; }
+    }
+
+    public class Ps2ParametersManagerBrick : ParametersManagerBrick, IPs2ParametersManagerPort
+    {
+        public enum eConfId
+        {
+            Conf0 = 0,
+            Conf1 = 1,
+            Conf2 = 2,
+            RAM = 3,
+        }
+
+        private const string _ValuesModelId = "DeviceParameters", _ValuesConfigurationId = "RAM", _ValueAttributeId = "Value";
+        private readonly Dictionary<eConfId, Dictionary<string, object>> storedValues = new Dictionary<eConfId, Dictionary<string, object>>();
+        private eConfId activeGPId = eConfId.Conf0;
+
+        public Ps2ParametersManagerBrick(string id)
+            : base(id)
+        {
+        }
+
+        public eConfId ActiveGPId
+        {
+            get { lock (storedValues) { return activeGPId; } }
+        }
+
+        public eConfId GetActiveConfiguration()
+        {
+            return ActiveGPId;
+        }
+
+        /// <summary>Keeps the values of the active configuration and shows those of the new one (RAM shows them as they are).</summary>
+        public bool SetActiveConfiguration(eConfId configurationId)
+        {
+            lock (storedValues)
+            {
+                if (configurationId == activeGPId || configurationId == eConfId.RAM)
+                {
+                    return true;
+                }
+                storedValues[activeGPId] = ValueAttributes().ToDictionary(attribute => attribute.Parent.Id, attribute => attribute.AsObject());
+                Dictionary<string, object> values;
+                if (storedValues.TryGetValue(configurationId, out values))
+                {
+                    foreach (IAttribute attribute in ValueAttributes())
+                    {
+                        object value;
+                        if (values.TryGetValue(attribute.Parent.Id, out value))
+                        {
+                            attribute.ChangeFrom(this, value);
+                        }
+                    }
+                }
+                activeGPId = configurationId;
+                return true;
+            }
+        }
+
+        private IEnumerable<IAttribute> ValueAttributes()
+        {
+            IModel model = GetModel(_ValuesModelId);
+            IConfiguration configuration = model == null ? null : model.GetConfiguration(_ValuesConfigurationId);
+            return configuration == null ? Enumerable.Empty<IAttribute>()
+                : configuration.GetParameters().Select(parameter => (IAttribute)parameter.GetAttribute(_ValueAttributeId)).Where(attribute => attribute != null).ToList();
+        }
+    }
+}
