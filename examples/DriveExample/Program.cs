@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 
+using ATV71Dtm.Drive.DeviceServices.Common.Connect;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager;
 using DriveStandIn;
@@ -19,6 +20,7 @@ namespace DriveExample
             DriveHost host = new DriveHost();
             ShowParameterModel(host);
             UseTheDriveLink(host);
+            RunTheSynchronizedMode(host);
             return 0;
         }
 
@@ -51,6 +53,26 @@ namespace DriveExample
             Console.WriteLine("read ACC back: {0}", tools.ReadFunctions(new List<string> { "ACC" }, ram)["ACC"]);
             Console.WriteLine("disconnect: {0}", session.Disconnect());
             Console.WriteLine("save configuration in EEPROM: {0}", ConfigurationTools._SaveCurrentConfigurationInEeprom(tools, tools.ParametersManager));
+        }
+
+        private static void RunTheSynchronizedMode(DriveHost host)
+        {
+            Console.WriteLine("== Synchronized mode");
+            ServiceTools transferTools = host.CreateServiceTools(new ServiceToolsExternalContextDefault(host.Kernel));
+            Console.WriteLine("start synchronized mode: {0}, synchronized: {1}", host.StartSynchronizedMode(), SynchronizedModeTools._IsSynchronized(host.Kernel));
+            SynchronizedModeManager manager = SynchronizedModeManager._GetSynchronizedModeManager(host.Kernel);
+            manager.SynchronizedModeEndRequested += () => Console.WriteLine("event: end of the synchronized mode requested");
+            DrivePollingService polling = new DrivePollingService(host.DriveDevice, host.ServiceTools);
+            polling.Start();
+            System.Threading.Thread.Sleep(200);
+            Console.WriteLine("polling the drive, last status word: {0}", polling.LastStatusWord);
+            polling.Stop();
+            for (int i = 0; i < 100 && !manager.IsStopSynchronizedModeRequested; i++)
+            {
+                System.Threading.Thread.Sleep(20);
+            }
+            Console.WriteLine("loop stopped; end requested: {0}; a data transfer would stop: {1}", manager.IsStopSynchronizedModeRequested, transferTools.HasToStopDataTransfer);
+            Console.WriteLine("end synchronized mode: {0}, synchronized: {1}, a data transfer would stop: {2}", host.EndSynchronizedMode(), SynchronizedModeTools._IsSynchronized(host.Kernel), transferTools.HasToStopDataTransfer);
         }
     }
 }

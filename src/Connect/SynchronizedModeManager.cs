@@ -5,15 +5,12 @@ using System.Globalization;
 
 using log4net;
 
-using DD.Sm.Graph;
 using DD.SysDev.Architecture;
-using DD.Modules.GUI.DeviceLibrary.Architecture;
 
 using ATV71Dtm.Services.Common.Common.DtmStorage;
 using ATV71Dtm.Services.Common.Common.DataStorageTools;
 
 using ArchitectureLayer.Architecture;
-using ArchitectureLayer.Storage.DtmDataStorage;
 using ArchitectureLayer.Services;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools;
 

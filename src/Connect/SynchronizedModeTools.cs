@@ -1,27 +1,15 @@
 using System;
 
 using ArchitectureLayer.Architecture;
-using ArchitectureLayer.Properties;
-using ArchitectureLayer.Handshake;
-using ArchitectureLayer.Domains;
-
-using Linker.Architecture;
-
-using FunctionsManager.Architecture;
-using FunctionsManager.Interfaces;
-using FunctionsManager.Interfaces.Config;
-using FunctionsManager.Definitions;
 
 
-using Common.Components;
+
+
 
 
 using System.Globalization;
-using SystemDeviceModule;
-using SystemDeviceModule.Architecture.Handlers;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools;
-using SystemDevice.Architecture.Behaviors.Statuses;
-using ATV71Dtm.Services.Common.Common;
+using ATV71Dtm.Services.Common.Common.DataStorageTools;
 using ParametersManager.Architecture;
 
 

@@ -2,7 +2,6 @@ using System;
 
 using ArchitectureLayer.Architecture;
 using ATV71Dtm.Drive.DeviceServices.Common.Connect;
-using ATV71Dtm.Drive.DeviceServices.Common.FaultsSynchronization;
 
 namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
 {

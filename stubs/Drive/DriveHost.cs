@@ -6,6 +6,7 @@ using System.Globalization;
 using System.IO;
 
 using ArchitectureLayer.Architecture;
+using ATV71Dtm.Drive.DeviceServices.Common.Connect;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager;
 using ATV71Dtm.Services.Common.Common;
@@ -68,6 +69,33 @@ namespace DriveStandIn
             ServiceTools = CreateServiceTools(null);
             Kernel.ServicesManager.ExecuteInternalService(DtmStorage._ServiceId, TransferType.Store, GlobalServiceToolsAccessor._GlobalServiceToolsDataId, ServiceTools, true);
             ConnectionTools = new DriveConnectionTools(Kernel, ProtocolsManager, Drive);
+        }
+
+        private const string _SynchronizedStatePath = "MDL#Environment|CFG#States|CFG#ApplicativeStates|PRM#Synchronized|ATB#value";
+
+        /// <summary>
+        /// The drive DTM's connect in synchronized mode: creates the kernel's synchronized mode
+        /// manager when there is none, starts its management and marks the mode synchronized.
+        /// </summary>
+        public bool StartSynchronizedMode()
+        {
+            SynchronizedModeManager manager = SynchronizedModeManager._GetSynchronizedModeManager(Kernel);
+            if (manager == null)
+            {
+                manager = new SynchronizedModeManager(Kernel);
+                Kernel.ServicesManager.ExecuteInternalService(DtmStorage._ServiceId, TransferType.Store, SynchronizedModeManager._SynchronizedModeManagerDataId, manager, false);
+            }
+            bool started = manager.StartSynchronizedModeManagement();
+            EnvironmentParametersManager.GetAttribute(_SynchronizedStatePath).ChangeFrom(this, started ? 1u : 0u);
+            return started;
+        }
+
+        /// <summary>The drive DTM's end of the synchronized mode.</summary>
+        public bool EndSynchronizedMode()
+        {
+            EnvironmentParametersManager.GetAttribute(_SynchronizedStatePath).ChangeFrom(this, 0u);
+            SynchronizedModeManager manager = SynchronizedModeManager._GetSynchronizedModeManager(Kernel);
+            return manager != null && manager.EndSynchronizedModeManagement();
         }
 
         /// <summary>A ServiceTools of the drive device on the simulated drive.</summary>

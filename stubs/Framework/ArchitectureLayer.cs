@@ -127,10 +127,140 @@ namespace ArchitectureLayer.Architecture
 
 namespace ArchitectureLayer.Services
 {
+    using System.Threading;
+    using ArchitectureLayer.Architecture;
+
     public enum ErrorLevel
     {
         Warning,
         NonBlocking,
         HardError,
+    }
+
+    /// <summary>What owns services: a device of a kernel.</summary>
+    public interface IServiceOwner
+    {
+        IKernel Kernel { get; }
+    }
+
+    /// <summary>Is told when an asynchronous service it launched has finished.</summary>
+    public interface IAsynchronousServiceLauncher
+    {
+        void NotifyAsynchronousServiceExecutionFinished(string serviceId, IServiceOwner owner, object[] result);
+    }
+
+    /// <summary>A service run by id: Execute runs DoExecute and answers its results.</summary>
+    public abstract class SynchronousService : ISynchronousInternalService
+    {
+        protected IKernel kernel;
+
+        protected SynchronousService(string serviceId, IServiceOwner serviceOwner)
+        {
+            Id = serviceId;
+            Owner = serviceOwner;
+            kernel = serviceOwner == null ? null : serviceOwner.Kernel;
+        }
+
+        public string Id { get; private set; }
+        public IServiceOwner Owner { get; private set; }
+
+        public IKernel Kernel
+        {
+            get { return kernel; }
+            protected set { kernel = value; }
+        }
+
+        public object[] Execute(params object[] args)
+        {
+            return DoExecute(args);
+        }
+
+        protected abstract object[] DoExecute(params object[] args);
+
+        /// <summary>Called by the host when it is done with the service.</summary>
+        public virtual void EndExecute()
+        {
+        }
+    }
+
+    /// <summary>
+    /// A service that runs RunOnce on its own thread every LoopPeriod until it is asked to stop:
+    /// BeforeRun comes first (the loop runs only when it answers true), AfterRun last.
+    /// </summary>
+    public abstract class AsynchronousServiceLoop
+    {
+        /// <summary>Time left to the other watchers of the stop event before the service winds down.</summary>
+        private const int _StopGracePeriod = 100;
+
+        protected IKernel kernel;
+        protected readonly ManualResetEvent stopRequiredEvent = new ManualResetEvent(false);
+        private Thread loopThread;
+
+        protected AsynchronousServiceLoop(string serviceId, IServiceOwner serviceOwner)
+        {
+            Id = serviceId;
+            Owner = serviceOwner;
+            kernel = serviceOwner == null ? null : serviceOwner.Kernel;
+            LoopPeriod = 50;
+        }
+
+        public string Id { get; private set; }
+        public IServiceOwner Owner { get; private set; }
+        public int LoopPeriod { get; set; }
+
+        /// <summary>What AfterRun answered, once the loop is over.</summary>
+        public object[] Result { get; private set; }
+
+        public bool IsRunning
+        {
+            get { return loopThread != null && loopThread.IsAlive; }
+        }
+
+        public virtual bool BeforeRun(params object[] arguments)
+        {
+            return true;
+        }
+
+        /// <summary>One pass of the loop; false ends it.</summary>
+        protected abstract bool RunOnce(params object[] arguments);
+
+        public virtual object[] AfterRun(bool interupted, params object[] arguments)
+        {
+            return new object[] { true };
+        }
+
+        /// <summary>Starts the loop on its own thread.</summary>
+        public void Start(params object[] arguments)
+        {
+            stopRequiredEvent.Reset();
+            loopThread = new Thread(() =>
+            {
+                if (BeforeRun(arguments))
+                {
+                    bool interrupted = false;
+                    while (!interrupted && RunOnce(arguments))
+                    {
+                        interrupted = stopRequiredEvent.WaitOne(LoopPeriod);
+                    }
+                    if (interrupted)
+                    {
+                        Thread.Sleep(_StopGracePeriod);
+                    }
+                    Result = AfterRun(interrupted, arguments);
+                }
+            });
+            loopThread.IsBackground = true;
+            loopThread.Start();
+        }
+
+        /// <summary>Asks the loop to stop and waits for its end.</summary>
+        public void Stop()
+        {
+            stopRequiredEvent.Set();
+            if (loopThread != null)
+            {
+                loopThread.Join();
+            }
+        }
     }
 }

@@ -30,7 +30,7 @@ namespace DD.SysDev.Architecture
         string SlotId { get; }
     }
 
-    public class DeviceBrick : IDeviceBrick
+    public class DeviceBrick : IDeviceBrick, ArchitectureLayer.Services.IServiceOwner
     {
         /// <summary>The device's parameters manager, as the framework hands it to its services.</summary>
         public ParametersManagerBrick parametersManager;
