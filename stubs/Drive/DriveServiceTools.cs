@@ -134,6 +134,12 @@ namespace DriveStandIn
             return parameter == null ? null : ReadRaw(GetModbusAddress(parameter), ValueType(parameter));
         }
 
+        /// <summary>The drive answers a read of several parameters for each of them: its value, or null when it cannot be read.</summary>
+        public override IDictionary<IParameter, object> ReadFunctions(IList<IParameter> parameters)
+        {
+            return DeviceIsLocked ? parameters.ToDictionary(parameter => parameter, parameter => ReadFunction(parameter)) : new Dictionary<IParameter, object>();
+        }
+
         public override IDictionary<object, object> ReadFunctionsWithAddress(IList<object> addresses)
         {
             Dictionary<object, object> values = new Dictionary<object, object>();
