@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using ATV71Dtm.Drive.DeviceServices.Common.Connect;
+using ATV71Dtm.Drive.DeviceServices.Common.src.CompatibilityDialogBoxes;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager;
 using DriveStandIn;
@@ -21,6 +22,7 @@ namespace DriveExample
             ShowParameterModel(host);
             UseTheDriveLink(host);
             RunTheSynchronizedMode(host);
+            SynchronizeTheDriveStates(new DriveHost());
             return 0;
         }
 
@@ -73,6 +75,58 @@ namespace DriveExample
             }
             Console.WriteLine("loop stopped; end requested: {0}; a data transfer would stop: {1}", manager.IsStopSynchronizedModeRequested, transferTools.HasToStopDataTransfer);
             Console.WriteLine("end synchronized mode: {0}, synchronized: {1}, a data transfer would stop: {2}", host.EndSynchronizedMode(), SynchronizedModeTools._IsSynchronized(host.Kernel), transferTools.HasToStopDataTransfer);
+        }
+
+        private static void SynchronizeTheDriveStates(DriveHost host)
+        {
+            Console.WriteLine("== Drive states synchronization");
+            host.FunctionsManager.RegisterDialog("FirmwareIncompatibilityDialogBox", () =>
+            {
+                // Closes itself after a few seconds, so that the example runs unattended.
+                FirmwareInCompatibilityModeDialog dialog = new FirmwareInCompatibilityModeDialog();
+                System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 3000 };
+                closer.Tick += (sender, e) => { closer.Stop(); dialog.Close(); };
+                dialog.Shown += (sender, e) => { Console.WriteLine("dialog shown: {0}", dialog.UserData[0]); closer.Start(); };
+                return dialog;
+            });
+            host.StartSynchronizedMode();
+            DriveStatesSynchronizationService states = new DriveStatesSynchronizationService(host);
+            Console.WriteLine("initialize: {0}", states.InitializeSynchronization());
+            host.RunMotor(250);
+            for (int pass = 1; pass <= 3; pass++)
+            {
+                if (pass == 3)
+                {
+                    host.CommandPanel("Command_Stop").ChangeFrom(null, true);
+                }
+                object[] result = pass == 1 ? states.Execute(true) : states.Execute();
+                Console.WriteLine("pass {0}: {1}; MotorRunning {2}, Velocity {3}, RunningForward {4}; faults OHF {5}, OLF {6}, OSF {7}; last fault {8}",
+                    pass, result[0], State(host, "MotorRunning"), State(host, "Velocity"), State(host, "RunningForward"),
+                    Fault(host, "OHF"), Fault(host, "OLF"), Fault(host, "OSF"),
+                    host.DriveParametersManager.GetAttribute("MDL#DeviceParameters|CFG#HistoryFaults-1|PRM#PastFault1|ATB#Value").AsString());
+            }
+
+            Console.WriteLine("the drive gets a newer firmware (VGP and VFD 262), the motor runs");
+            host.Drive.SetRegister(3050, 262);
+            host.Drive.SetRegister(3051, 262);
+            host.RunMotor(250);
+            object[] last = states.Execute();
+            System.Threading.Thread.Sleep(500);
+            Console.WriteLine("pass: {0}; dialog requested: {1}; motor runs: {2}; connected: {3}; synchronized: {4}",
+                last[0], host.FunctionsManager.DialogRequests.Count > 0 ? host.FunctionsManager.DialogRequests[0].Key : "none",
+                host.Drive.MotorRuns, host.CommandPanel("State_IsConnected").AsBoolean(), host.SystemDevice.IsInSynchroMode);
+            Console.WriteLine("the drive was disconnected: {0}", !host.CommandPanel("State_IsConnected").AsBoolean() && !host.ServiceTools.IsConnected);
+            states.EndExecute();
+        }
+
+        private static string State(DriveHost host, string id)
+        {
+            return host.EnvironmentParametersManager.GetAttribute("MDL#Environment|CFG#States|CFG#DeviceStates|PRM#" + id + "|ATB#value").AsString();
+        }
+
+        private static string Fault(DriveHost host, string id)
+        {
+            return host.DriveParametersManager.GetAttribute("MDL#DeviceParameters|CFG#Faults|PRM#" + id + "|ATB#Status").AsString();
         }
     }
 }

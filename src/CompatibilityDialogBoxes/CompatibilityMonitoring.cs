@@ -239,15 +239,16 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.CompatibilityDialogBoxes
          }
 
          // Local values above remote mean DEVICE_INCONSISTENT; remote above local mean
-         // DRIVE_INCONSISTENT. For example, local VGP 5 and VFD 6 against remote VGP 3 gives
+         // DRIVE_INCONSISTENT. Each of VGP and VFD is compared with its own remote value: for
+         // example, local VGP 5 and VFD 6 against remote VGP 3 and VFD 4 gives
          // DEVICE_INCONSISTENT. Equal values match neither branch.
          if (compatibilityCheckParams["VGP"].localDeviceValue > compatibilityCheckParams["VGP"].remoteDriveValue &&
-             compatibilityCheckParams["VFD"].localDeviceValue > compatibilityCheckParams["VGP"].remoteDriveValue)
+             compatibilityCheckParams["VFD"].localDeviceValue > compatibilityCheckParams["VFD"].remoteDriveValue)
          {
             inconsistentMode = _DEVICE_INCONSISTENT;
          }
          else if (compatibilityCheckParams["VGP"].remoteDriveValue > compatibilityCheckParams["VGP"].localDeviceValue &&
-                  compatibilityCheckParams["VFD"].remoteDriveValue > compatibilityCheckParams["VGP"].localDeviceValue)
+                  compatibilityCheckParams["VFD"].remoteDriveValue > compatibilityCheckParams["VFD"].localDeviceValue)
          {
             inconsistentMode = _DRIVE_INCONSISTENT;
          }

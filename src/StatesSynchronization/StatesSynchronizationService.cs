@@ -5,18 +5,13 @@ using System.Diagnostics;
 using ArchitectureLayer.Architecture;
 using ATV71Dtm.Drive.DeviceServices.Common.src.CompatibilityDialogBoxes;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools;
-using DCEP.Constants.HMI.Values;
-using DeviceParameters;
 using DD.SysDev.Architecture;
 using ParametersManager.Valorizations.Attributes;
 using ParametersManager.Valorizations.Parameters;
-using ATV71Dtm.Drive.DeviceServices.Common.Resources;
-using Services.Common.Execution;
 using ParametersManager.Valorizations;
 using ATV71Dtm.Drive.DeviceServices.Common;
 using Ps2ParametersManager;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager;
-using ATV71Dtm.Drive.DeviceServices.Common.Tools.Connection;
 
 namespace ATV71Dtm.Drive.DeviceServices.Common.StatesSynchronization
 {
@@ -203,6 +198,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.StatesSynchronization
 		private static readonly string _DefaultStateParameterPath =
 			ElementPath._CreatePathFromNodes(
 				ElementPath._CreateNode("MDL", _CommandPanelSourceParametersModelId),
+				ElementPath._CreateNode("CFG", "States"),
 				ElementPath._CreateNode("CFG", "DeviceStates"));
 
 		/// <summary>
@@ -479,7 +475,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.StatesSynchronization
 						// service tools host for the reads below.
 						ConfigurationTools.ConfigurationId activeConfiguration = ConfigurationTools._GetDriveActiveConfiguration(ServiceTools, 
                             ownerDeviceBrick.ParametersManager, true, 1000);
-						if (activeConfiguration != ConfigurationTools.ConfigurationId.NotAvailable)
+						if (activeConfiguration != ConfigurationTools.ConfigurationId.No)
 						{
 							// Set the configuration on the service tools.
 							ServiceTools.SetHostedConfiguration(activeConfiguration);
@@ -1364,13 +1360,14 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.StatesSynchronization
 
 					if (!String.IsNullOrEmpty(sourceParameterId))
 					{
-						// Ids are resolved with the state attribute path built from the states
-						// parameters manager id given to the first constructor; the second
-						// constructor never sets that id.
+						// Ids are resolved to the state parameters of the states parameters
+						// manager id given to the first constructor; the second constructor never
+						// sets that id.
 						string parameterFullPath
-							= StatesSynchronizationService._GetStateAttributeDefaultFullPath(
+							= ElementPath._CreatePathFromNodes(
 							stateParametersManagerId,
-							sourceParameterId);
+							_DefaultStateParameterPath,
+							ElementPath._CreateNode("PRM", sourceParameterId));
 						if (!string.IsNullOrEmpty(parameterFullPath))
 						{
 							parameter = ParametersManagerTools.GetParameter(parameterFullPath);

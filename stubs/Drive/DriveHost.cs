@@ -1,6 +1,8 @@
 // Stand-in for the host's setup of a drive device type manager: it builds the kernel of domain
 // "ATV71", registers the DtmStorage service, loads the parameter models from Data/, puts the
-// drive device below the system device, and connects the drive DTM's tools to a simulated drive.
+// drive device below the system device (with its functions manager and "Disconnect" service),
+// connects the drive DTM's tools to a simulated drive, and plays the host's command panel
+// (Command_Stop stops the drive, Command_Disconnect closes the connection).
 using System;
 using System.Globalization;
 using System.IO;
@@ -11,6 +13,7 @@ using ATV71Dtm.Drive.DeviceServices.Common.Tools;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager;
 using ATV71Dtm.Services.Common.Common;
 using ATV71Dtm.Services.Common.Common.DtmStorage;
+using DD.FM.Architecture;
 using DD.ProtMgr.Architecture;
 using DD.SysDev.Architecture;
 using ParametersManager.Architecture;
@@ -32,7 +35,11 @@ namespace DriveStandIn
         public readonly ParametersManagerBrick EnvironmentParametersManager;
         public readonly SimulatedDrive Drive = new SimulatedDrive();
         public readonly ProtocolsManagerBrick ProtocolsManager = new ProtocolsManagerBrick();
-        public readonly DeviceBrick SystemDevice;
+        public const string FunctionsManagerId = DomainId + "#FunctionModule#FunctionModule.DD.UserFunctions";
+        private const string _CommandPanelPath = "MDL#Environment|CFG#ATVCommandState|PRM#{0}|ATB#command.state";
+
+        public readonly FunctionsManagerBrick FunctionsManager = new FunctionsManagerBrick();
+        public readonly SystemDeviceBrick SystemDevice;
         public readonly DeviceBrick DriveDevice;
         public readonly DriveServiceTools ServiceTools;
         public readonly DriveConnectionTools ConnectionTools;
@@ -43,7 +50,11 @@ namespace DriveStandIn
             DriveParametersManager = LoadParametersManager(new Ps2ParametersManagerBrick(DriveParametersManagerId), "DriveParameters.txt");
             EnvironmentParametersManager = LoadParametersManager(new ParametersManagerBrick(EnvironmentParametersManagerId), "Environment.txt");
 
-            SystemDevice = new DeviceBrick(Kernel, "System", EnvironmentParametersManager, ProtocolsManager);
+            Kernel.RegisterElement(FunctionsManagerId, FunctionsManager);
+            SystemDevice = new SystemDeviceBrick(Kernel, "System", null, ProtocolsManager);
+            SystemDevice.extraDataParametersManager = EnvironmentParametersManager;
+            SystemDevice.functionManager = FunctionsManager;
+            SystemDevice.RegisterDeviceService("Disconnect", new DisconnectService(this));
             DriveDevice = new DeviceBrick(Kernel, DriveSlotId, DriveParametersManager, ProtocolsManager);
             SystemDevice.AddSubDevice(DriveDevice);
 
@@ -69,6 +80,72 @@ namespace DriveStandIn
             ServiceTools = CreateServiceTools(null);
             Kernel.ServicesManager.ExecuteInternalService(DtmStorage._ServiceId, TransferType.Store, GlobalServiceToolsAccessor._GlobalServiceToolsDataId, ServiceTools, true);
             ConnectionTools = new DriveConnectionTools(Kernel, ProtocolsManager, Drive);
+
+            CommandPanel("Command_Stop").ValueChanged += (sender, command) =>
+            {
+                if (command.AsBoolean())
+                {
+                    Drive.StopMotor();
+                    CommandPanel("State_Running").ChangeFrom(this, false);
+                    command.ChangeFrom(this, false);
+                }
+            };
+            CommandPanel("Command_Disconnect").ValueChanged += (sender, command) =>
+            {
+                if (command.AsBoolean())
+                {
+                    Disconnect();
+                    command.ChangeFrom(this, false);
+                }
+            };
+        }
+
+        /// <summary>A command or state attribute of the host's command panel.</summary>
+        public IAttribute CommandPanel(string parameterId)
+        {
+            return EnvironmentParametersManager.GetAttribute(string.Format(CultureInfo.InvariantCulture, _CommandPanelPath, parameterId));
+        }
+
+        /// <summary>The command panel's run command: the drive runs the motor at that frequency.</summary>
+        public void RunMotor(ushort frequency)
+        {
+            Drive.StartMotor(frequency);
+            CommandPanel("State_Running").ChangeFrom(this, true);
+        }
+
+        /// <summary>Closes the connection to the drive: the synchronized mode ends and State_IsConnected is cleared.</summary>
+        public void Disconnect()
+        {
+            if (SystemDevice.IsInSynchroMode)
+            {
+                EndSynchronizedMode();
+            }
+            if (ServiceTools.DeviceIsLocked)
+            {
+                ServiceTools.UnlockDevice();
+            }
+            if (ServiceTools.IsConnected)
+            {
+                ServiceTools.Disconnect();
+            }
+            CommandPanel("State_IsConnected").ChangeFrom(this, false);
+        }
+
+        /// <summary>The system device's "Disconnect" service.</summary>
+        private class DisconnectService : ISynchronousInternalService
+        {
+            private readonly DriveHost host;
+
+            public DisconnectService(DriveHost host)
+            {
+                this.host = host;
+            }
+
+            public object[] Execute(params object[] args)
+            {
+                host.Disconnect();
+                return new object[] { true };
+            }
         }
 
         private const string _SynchronizedStatePath = "MDL#Environment|CFG#States|CFG#ApplicativeStates|PRM#Synchronized|ATB#value";
@@ -87,6 +164,8 @@ namespace DriveStandIn
             }
             bool started = manager.StartSynchronizedModeManagement();
             EnvironmentParametersManager.GetAttribute(_SynchronizedStatePath).ChangeFrom(this, started ? 1u : 0u);
+            SystemDevice.IsInSynchroMode = started;
+            CommandPanel("State_IsConnected").ChangeFrom(this, started);
             return started;
         }
 
@@ -94,6 +173,7 @@ namespace DriveStandIn
         public bool EndSynchronizedMode()
         {
             EnvironmentParametersManager.GetAttribute(_SynchronizedStatePath).ChangeFrom(this, 0u);
+            SystemDevice.IsInSynchroMode = false;
             SynchronizedModeManager manager = SynchronizedModeManager._GetSynchronizedModeManager(Kernel);
             return manager != null && manager.EndSynchronizedModeManagement();
         }

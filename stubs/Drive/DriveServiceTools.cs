@@ -51,12 +51,14 @@ namespace DriveStandIn
                 AutoResetGlobalCommunicationLoss();
             }
             IsConnected = true;
+            ConnectionId = "SimulatedDrive";
             return base.Connect();
         }
 
         public override bool Disconnect()
         {
             IsConnected = false;
+            ConnectionId = null;
             return base.Disconnect();
         }
 

@@ -13,7 +13,9 @@ namespace DriveStandIn
     public class SimulatedDrive
     {
         public const ushort CnfsAddress = 8402, CmiAddress = 8504, EtiAddress = 3206;
-        public const ushort CmiSaveFlag = 0x0002, EtiEepromAccessFlag = 0x0001;
+        public const ushort EtaAddress = 3201, RfrAddress = 3202, HmisAddress = 3240, Lrs1Address = 8920;
+        public const ushort CmiSaveFlag = 0x0002, EtiEepromAccessFlag = 0x0001, Lrs1MotorRunningFlag = 0x0004;
+        public const ushort EtaOperationEnabled = 0x0027, EtaSwitchedOn = 0x0023, HmisReady = 0, HmisRunning = 3;
 
         private readonly object driveLock = new object();
         private readonly Dictionary<ushort, ushort> registers = new Dictionary<ushort, ushort>();
@@ -88,6 +90,40 @@ namespace DriveStandIn
                 }
                 return value;
             }
+        }
+
+        /// <summary>Takes a register away: reads of it fail from then on.</summary>
+        public void RemoveRegister(ushort address)
+        {
+            lock (driveLock) { registers.Remove(address); }
+        }
+
+        /// <summary>Runs the motor at the given output frequency (RFR): ETA, LRS1 and HMIS say so.</summary>
+        public void StartMotor(ushort frequency)
+        {
+            lock (driveLock)
+            {
+                registers[EtaAddress] = EtaOperationEnabled;
+                registers[Lrs1Address] = (ushort)(GetRegister(Lrs1Address) | Lrs1MotorRunningFlag);
+                registers[HmisAddress] = HmisRunning;
+                registers[RfrAddress] = frequency;
+            }
+        }
+
+        public void StopMotor()
+        {
+            lock (driveLock)
+            {
+                registers[EtaAddress] = EtaSwitchedOn;
+                registers[Lrs1Address] = (ushort)(GetRegister(Lrs1Address) & ~Lrs1MotorRunningFlag);
+                registers[HmisAddress] = HmisReady;
+                registers[RfrAddress] = 0;
+            }
+        }
+
+        public bool MotorRuns
+        {
+            get { return (GetRegister(Lrs1Address) & Lrs1MotorRunningFlag) != 0; }
         }
 
         public bool HasRegister(ushort address)

@@ -137,6 +137,12 @@ namespace ArchitectureLayer.Services
         HardError,
     }
 
+    /// <summary>Names of the events the host is notified of.</summary>
+    public static class EventsList
+    {
+        public const string OnReadyToReleaseProtocol = "OnReadyToReleaseProtocol";
+    }
+
     /// <summary>What owns services: a device of a kernel.</summary>
     public interface IServiceOwner
     {

@@ -635,8 +635,8 @@ namespace ParametersManager.Architecture
     public class ParametersManagerBrick : IParametersManagerPort
     {
         private const string _MembersToken = "members=";
-        /// <summary>The port handed to devices: the brick itself.</summary>
-        public readonly IParametersManagerPort parameterManagerPort;
+        /// <summary>The port handed to devices: the brick itself, unless a derived brick has its own.</summary>
+        public IParametersManagerPort parameterManagerPort;
 
         private readonly List<Model> models = new List<Model>();
 

@@ -25,6 +25,24 @@ namespace Ps2ParametersManager
         Ps2ParametersManagerBrick.eConfId? ConfId { get; }
     }
 
+    /// <summary>The port of a multi-configuration parameters manager, as devices see it.</summary>
+    public class Ps2ParametersManagerPort : IPs2ParametersManagerPort
+    {
+        private readonly Ps2ParametersManagerBrick brick;
+
+        public Ps2ParametersManagerPort(Ps2ParametersManagerBrick brick)
+        {
+            this.brick = brick;
+        }
+
+        public IElement GetElement(string relativePath) { return brick.GetElement(relativePath); }
+        public IAttribute GetAttribute(string relativePath) { return brick.GetAttribute(relativePath); }
+        public IModel GetModel(string modelId) { return brick.GetModel(modelId); }
+        public IList<IModel> GetModels() { return brick.GetModels(); }
+        public bool SetActiveConfiguration(Ps2ParametersManagerBrick.eConfId configurationId) { return brick.SetActiveConfiguration(configurationId); }
+        public Ps2ParametersManagerBrick.eConfId GetActiveConfiguration() { return brick.GetActiveConfiguration(); }
+    }
+
     public class Ps2ParametersManagerBrick : ParametersManagerBrick, IPs2ParametersManagerPort
     {
         public enum eConfId
@@ -42,6 +60,7 @@ namespace Ps2ParametersManager
         public Ps2ParametersManagerBrick(string id)
             : base(id)
         {
+            parameterManagerPort = new Ps2ParametersManagerPort(this);
         }
 
         public eConfId ActiveGPId
