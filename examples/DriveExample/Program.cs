@@ -23,6 +23,7 @@ namespace DriveExample
             UseTheDriveLink(host);
             RunTheSynchronizedMode(host);
             SynchronizeTheDriveStates(new DriveHost());
+            TransferTheConfiguration(new DriveHost());
             return 0;
         }
 
@@ -127,6 +128,30 @@ namespace DriveExample
         private static string Fault(DriveHost host, string id)
         {
             return host.DriveParametersManager.GetAttribute("MDL#DeviceParameters|CFG#Faults|PRM#" + id + "|ATB#Status").AsString();
+        }
+
+        private static void TransferTheConfiguration(DriveHost host)
+        {
+            Console.WriteLine("== Configuration upload and download");
+            host.Kernel.EventNotified += (name, payload) => { if (name == "OnProgress") Console.WriteLine("progress: {0}", payload); };
+            Console.WriteLine("upload: {0}", host.DriveDevice.ExecuteSynchronousDeviceService("Upload")[0]);
+            foreach (string parameterId in new[] { "ACC", "DEC", "HSP", "CHCF", "OB1P1" })
+            {
+                Console.WriteLine("model {0}: {1}", parameterId, DriveValue(host, parameterId).AsString());
+            }
+            DriveValue(host, "DEC").ChangeFrom(null, (ushort)90);
+            Console.WriteLine("model DEC changed to 90; download: {0}", host.DriveDevice.ExecuteSynchronousDeviceService("Download")[0]);
+            Console.WriteLine("drive register of DEC (9002): {0}", host.Drive.GetRegister(9002));
+
+            host.Drive.SwitchConfiguration(ConfigurationTools.ConfigurationId.Conf1);
+            host.Drive.SetRegister(9001, 120);
+            Console.WriteLine("the drive switches to Conf1 (ACC 120 there); upload in basic mode: {0}", host.DriveDevice.ExecuteSynchronousDeviceService("UploadInBasicMode")[0]);
+            Console.WriteLine("local active configuration: {0}, model ACC: {1}", host.DriveParametersManager.ActiveGPId, DriveValue(host, "ACC").AsString());
+        }
+
+        private static ParametersManager.Valorizations.Attributes.IAttribute DriveValue(DriveHost host, string parameterId)
+        {
+            return host.DriveParametersManager.GetAttribute("MDL#DeviceParameters|CFG#RAM|PRM#" + parameterId + "|ATB#Value");
         }
     }
 }

@@ -532,8 +532,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
         {
             bool result = false;
 
-            // ConfNone is never sent to the drive and counts as a failure.
-            if (newConf != ConfigurationTools.ConfigurationId.ConfNone)
+            // No is never sent to the drive and counts as a failure.
+            if (newConf != ConfigurationTools.ConfigurationId.No)
             {
                 result = ServiceTools.SwitchRemoteConfiguration(newConf);
             }
@@ -574,7 +574,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
             // This path must match _PMID_SYSTEMDEVICEMODULE_EXTRADATAPM, with the domain id in
             // front.
             String pmID = kernel.DomainId + "#SystemDeviceModule#SystemDeviceModule.CD.ExtraData.ParameterModel";
-            String pathConnecte = "MDL#Environment|CFG#ApplicativeStates|PRM#ConnexionStatus|ATB#value";
+            String pathConnecte = "MDL#Environment|CFG#States|CFG#ApplicativeStates|PRM#ConnexionStatus|ATB#value";
             ParametersManager.Architecture.ParametersManagerBrick cdpm = kernel.ElementsProvider.GetElement<ParametersManager.Architecture.ParametersManagerBrick>(pmID);
             connectedAtt = (IAttribute)cdpm.GetElement(pathConnecte);
             object connectedObj = connectedAtt.AsObject();
@@ -954,14 +954,14 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
                                         {
                                             // Consistency handling is disabled around the file
                                             // transfer. If re-enabling it succeeds, the device is
-                                            // locked again before the next configuration. That
-                                            // relock result replaces the transfer result.
+                                            // locked again before the next configuration. A failed
+                                            // file transfer or a failed relock fails the transfer.
                                             LockDisableConsistency();
                                             result = TransferUmasFiles();
                                             bool tempResult = UnLockDisableConsistency();
                                             if (tempResult)
                                             {
-                                                result = LockDevice();
+                                                result = LockDevice() && result;
                                             }
                                             if (!result)
                                             {

@@ -1,6 +1,4 @@
 using ParametersManager.Architecture;
-using ParametersManager.Storages.Models.ParametersModels;
-using ParametersManager.Valorizations.Attributes.AttributesValues;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -9,8 +7,6 @@ using System.Windows.Forms;
 using ArchitectureLayer.Services;
 using System.Globalization;
 using ArchitectureLayer;
-using ParametersManager.Valorizations.Subscribers;
-using ArchitectureLayer.Parametrization;
 
 using ATV71Dtm.Drive.DeviceServices.Common.Tools;
 using System.Collections;
@@ -22,14 +18,9 @@ using ParametersManager.Valorizations.Groups;
 using ParametersManager.Valorizations.Model;
 using DD.SysDev.Architecture;
 using DD.FM.Architecture;
-using DD.Comm.Architecture;
 using DD.ProtMgr.Architecture;
 
-using DD.Comm.API;
-using DD.ProtMgr.API;
-using DD.ParamMgr.API;
 
-using ParametersManager.Storages.Models;
 using ParametersManager.Valorizations.Parameters;
 using System.Collections.Concurrent;
 using System.Linq;
@@ -583,7 +574,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.Communication
                 {
                     // The RAM configuration has no drive-side equivalent, so the drive is switched
                     // to the configuration saved in activeLocalOriginalConfigurationBackup.
-                    if (configurationId == eConfId.ConfRam)
+                    if (configurationId == eConfId.RAM)
                     {
                         configurationId = activeLocalOriginalConfigurationBackup;
                     }
@@ -678,7 +669,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.Communication
         {
             bool result = false;
             // Switching the drive to the RAM configuration is never attempted and reports false.
-            if (newConf != ConfigurationTools.ConfigurationId.ConfRam)
+            if (newConf != ConfigurationTools.ConfigurationId.RAM)
             {
                 result = ServiceTools.SwitchRemoteConfiguration(newConf);
             }
@@ -704,7 +695,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.Communication
             /* Ask the id from the device function block*/
             bool status = false;
             string id = kernel.DomainId + "#SystemDeviceModule#SystemDeviceModule.CD.ExtraData.ParameterModel";
-            string connexionStatusAttributePath = "MDL#Environment|CFG#ApplicativeStates|PRM#ConnexionStatus|ATB#value";
+            string connexionStatusAttributePath = "MDL#Environment|CFG#States|CFG#ApplicativeStates|PRM#ConnexionStatus|ATB#value";
 
             ParametersManagerBrick retreiveConnectionStatusPrametersmanager = kernel.ElementsProvider.GetElement<ParametersManagerBrick>(id);
 
@@ -1042,14 +1033,14 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.Communication
                                         {
                                             // Consistency checking is disabled only around the
                                             // file transfer. If re-enabling it succeeds, the
-                                            // device lock is taken again and its result replaces
-                                            // the file-transfer result.
+                                            // device lock is taken again; a failed file transfer
+                                            // or a failed relock fails the transfer.
                                             LockDisableConsistency();
                                             result = TransferUmasFiles();
                                             bool unlockResult = UnLockDisableConsistency();
                                             if (unlockResult)
                                             {
-                                                result = LockDevice();
+                                                result = LockDevice() && result;
                                             }
                                             if (!result)
                                             {

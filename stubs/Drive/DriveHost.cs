@@ -6,6 +6,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 
 using ArchitectureLayer.Architecture;
 using ATV71Dtm.Drive.DeviceServices.Common.Connect;
@@ -18,6 +19,7 @@ using DD.ProtMgr.Architecture;
 using DD.SysDev.Architecture;
 using ParametersManager.Architecture;
 using ParametersManager.Valorizations.Attributes;
+using ParametersManager.Valorizations.Groups;
 using ParametersManager.Valorizations.Parameters;
 using Ps2ParametersManager;
 
@@ -29,10 +31,12 @@ namespace DriveStandIn
         public const string DriveSlotId = "Drive";
         public const string DriveParametersManagerId = DomainId + "#DEV#Drive#DeviceModule.CD.ParameterModel";
         public const string EnvironmentParametersManagerId = DomainId + "#SystemDeviceModule#SystemDeviceModule.CD.ExtraData.ParameterModel";
+        public const string SystemParametersManagerId = DomainId + "#SystemDeviceModule#SystemDeviceModule.CD.ParameterModel";
 
         public readonly Kernel Kernel = new Kernel(DomainId);
         public readonly Ps2ParametersManagerBrick DriveParametersManager;
         public readonly ParametersManagerBrick EnvironmentParametersManager;
+        public readonly ParametersManagerBrick SystemParametersManager;
         public readonly SimulatedDrive Drive = new SimulatedDrive();
         public readonly ProtocolsManagerBrick ProtocolsManager = new ProtocolsManagerBrick();
         public const string FunctionsManagerId = DomainId + "#FunctionModule#FunctionModule.DD.UserFunctions";
@@ -49,9 +53,10 @@ namespace DriveStandIn
             Kernel.RegisterSynchronousService(DtmStorage._ServiceId, new DtmStorage());
             DriveParametersManager = LoadParametersManager(new Ps2ParametersManagerBrick(DriveParametersManagerId), "DriveParameters.txt");
             EnvironmentParametersManager = LoadParametersManager(new ParametersManagerBrick(EnvironmentParametersManagerId), "Environment.txt");
+            SystemParametersManager = LoadParametersManager(new ParametersManagerBrick(SystemParametersManagerId), "SystemDevice.txt");
 
             Kernel.RegisterElement(FunctionsManagerId, FunctionsManager);
-            SystemDevice = new SystemDeviceBrick(Kernel, "System", null, ProtocolsManager);
+            SystemDevice = new SystemDeviceBrick(Kernel, "System", SystemParametersManager, ProtocolsManager);
             SystemDevice.extraDataParametersManager = EnvironmentParametersManager;
             SystemDevice.functionManager = FunctionsManager;
             SystemDevice.RegisterDeviceService("Disconnect", new DisconnectService(this));
@@ -76,10 +81,18 @@ namespace DriveStandIn
             {
                 Drive.LoadRegisters(reader);
             }
+            foreach (IGroup fileGroup in DriveTransfer._FileGroups(DriveParametersManager))
+            {
+                Drive.DefineFile(fileGroup.GetAttribute("UmasFileName").AsString(), fileGroup.GetParameters().SelectMany(parameter =>
+                    Enumerable.Range((ushort)parameter.GetAttribute("mbAddress").AsObject(), ParametersManagerTools._GetDataWordSize(parameter.GetAttribute("Value").DataType)).Select(address => (ushort)address)));
+            }
 
             ServiceTools = CreateServiceTools(null);
             Kernel.ServicesManager.ExecuteInternalService(DtmStorage._ServiceId, TransferType.Store, GlobalServiceToolsAccessor._GlobalServiceToolsDataId, ServiceTools, true);
             ConnectionTools = new DriveConnectionTools(Kernel, ProtocolsManager, Drive);
+            DriveDevice.RegisterDeviceService(DriveTransferService.UploadServiceId, new DriveTransferService(this, true));
+            DriveDevice.RegisterDeviceService(DriveTransferService.DownloadServiceId, new DriveTransferService(this, false));
+            DriveDevice.RegisterDeviceService(DriveBasicModeUploadService.ServiceId, new DriveBasicModeUploadService(this));
 
             CommandPanel("Command_Stop").ValueChanged += (sender, command) =>
             {

@@ -344,14 +344,28 @@ namespace DriveStandIn
 
         #region Configuration files
 
+        /// <summary>Reads a configuration file of the drive into the descriptor's content.</summary>
         public override bool UploadUmasFile(UmasFileDescriptor umasFileDescriptor)
         {
-            return false;
+            byte[] content = IsConnected && DeviceIsLocked ? drive.ReadFile(umasFileDescriptor.FileName) : null;
+            if (content == null)
+            {
+                CheckAndSetCommunicationLoss();
+                return false;
+            }
+            umasFileDescriptor.Content = content;
+            return true;
         }
 
+        /// <summary>Writes the descriptor's content into a configuration file of the drive.</summary>
         public override bool DownloadUmasFile(UmasFileDescriptor umasFileDescriptor)
         {
-            return false;
+            bool written = IsConnected && DeviceIsLocked && drive.WriteFile(UntypedLockId, umasFileDescriptor.FileName, umasFileDescriptor.Content);
+            if (!written)
+            {
+                CheckAndSetCommunicationLoss();
+            }
+            return written;
         }
 
         #endregion

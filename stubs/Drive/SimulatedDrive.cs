@@ -1,6 +1,8 @@
 // Stand-in for the drive itself: a simulated drive that keeps its parameters as 16-bit registers
-// by Modbus address, with a lock, three configurations (CNFS tells the active one), an EEPROM
-// save that keeps ETI busy for a while, and a link that can be cut off.
+// by Modbus address, with a lock, three configurations (CNFS tells the active one; the registers
+// of its configuration files are kept per configuration), configuration files read and written
+// whole (their registers' words, high byte first), an EEPROM save that keeps ETI busy for a
+// while, and a link that can be cut off.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,6 +21,8 @@ namespace DriveStandIn
 
         private readonly object driveLock = new object();
         private readonly Dictionary<ushort, ushort> registers = new Dictionary<ushort, ushort>();
+        private readonly Dictionary<string, ushort[]> files = new Dictionary<string, ushort[]>();
+        private readonly Dictionary<ConfigurationTools.ConfigurationId, Dictionary<ushort, ushort>> configurationRegisters = new Dictionary<ConfigurationTools.ConfigurationId, Dictionary<ushort, ushort>>();
         private DateTime eepromAccessEnd = DateTime.MinValue;
         private object lockId;
         private int lockCount;
@@ -172,8 +176,65 @@ namespace DriveStandIn
             {
                 return false;
             }
-            SetRegister(CnfsAddress, (ushort)configuration);
+            lock (driveLock)
+            {
+                List<ushort> fileAddresses = files.Values.SelectMany(addresses => addresses).ToList();
+                configurationRegisters[ActiveConfiguration] = fileAddresses.ToDictionary(address => address, address => registers[address]);
+                Dictionary<ushort, ushort> kept;
+                if (configurationRegisters.TryGetValue(configuration, out kept))
+                {
+                    foreach (KeyValuePair<ushort, ushort> register in kept)
+                    {
+                        registers[register.Key] = register.Value;
+                    }
+                }
+                registers[CnfsAddress] = (ushort)configuration;
+            }
             return true;
+        }
+
+        /// <summary>Makes a configuration file of the drive out of these registers.</summary>
+        public void DefineFile(string fileName, IEnumerable<ushort> addresses)
+        {
+            lock (driveLock) { files[fileName] = addresses.ToArray(); }
+        }
+
+        public void RemoveFile(string fileName)
+        {
+            lock (driveLock) { files.Remove(fileName); }
+        }
+
+        /// <summary>A file read over the link: null when cut off or unknown.</summary>
+        public byte[] ReadFile(string fileName)
+        {
+            lock (driveLock)
+            {
+                ushort[] addresses;
+                if (!IsReachable || !files.TryGetValue(fileName, out addresses))
+                {
+                    return null;
+                }
+                return addresses.SelectMany(address => new[] { (byte)(registers[address] >> 8), (byte)registers[address] }).ToArray();
+            }
+        }
+
+        /// <summary>A file write over the link, refused when cut off, unknown, of another size, or locked by another.</summary>
+        public bool WriteFile(object writerLockId, string fileName, byte[] content)
+        {
+            lock (driveLock)
+            {
+                ushort[] addresses;
+                if (!IsReachable || !files.TryGetValue(fileName, out addresses) || content == null || content.Length != 2 * addresses.Length
+                    || (lockId != null && !Equals(lockId, writerLockId)))
+                {
+                    return false;
+                }
+                for (int i = 0; i < addresses.Length; i++)
+                {
+                    registers[addresses[i]] = (ushort)((content[2 * i] << 8) | content[2 * i + 1]);
+                }
+                return true;
+            }
         }
 
         /// <summary>

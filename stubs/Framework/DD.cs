@@ -41,6 +41,8 @@ namespace DD.SysDev.Architecture
         IDeviceBrick ParentDevice { get; }
         IDictionary<string, IDeviceBrick> SubDevices { get; }
         string SlotId { get; }
+        bool SynchronousServiceExists(string serviceId);
+        object[] ExecuteSynchronousDeviceService(string serviceId, params object[] arguments);
     }
 
     public class DeviceBrick : IDeviceBrick
@@ -73,8 +75,13 @@ namespace DD.SysDev.Architecture
             lock (services) { services[serviceId] = service; }
         }
 
+        public bool SynchronousServiceExists(string serviceId)
+        {
+            lock (services) { return services.ContainsKey(serviceId); }
+        }
+
         /// <summary>Runs a service of the device by id: null when it has none of that id.</summary>
-        public object[] ExecuteDeviceService(string serviceId, params object[] arguments)
+        public object[] ExecuteSynchronousDeviceService(string serviceId, params object[] arguments)
         {
             ISynchronousInternalService service;
             lock (services)
@@ -92,7 +99,7 @@ namespace DD.SysDev.Architecture
         {
             ThreadPool.QueueUserWorkItem(state =>
             {
-                object[] result = ExecuteDeviceService(serviceId, arguments);
+                object[] result = ExecuteSynchronousDeviceService(serviceId, arguments);
                 if (launcher != null)
                 {
                     launcher.NotifyAsynchronousServiceExecutionFinished(serviceId, this, result);
@@ -164,6 +171,12 @@ namespace DD.FM.Architecture
                 }
             }
             return new object[] { (int)pressed };
+        }
+
+        /// <summary>The same as DisplayComplexDialogBox, for a dialog shown without its frame.</summary>
+        public object[] DisplayComplexDialogBoxNoBorder(string panelId, params object[] userData)
+        {
+            return DisplayComplexDialogBox(panelId, userData);
         }
 
         public void ExecuteFunctionId(string functionId, object caller)

@@ -16,6 +16,10 @@ namespace Ps2ParametersManager
     {
         bool SetActiveConfiguration(Ps2ParametersManagerBrick.eConfId configurationId);
         Ps2ParametersManagerBrick.eConfId GetActiveConfiguration();
+        /// <summary>Keeps the values of the named configuration (RAM) as those of the active configuration.</summary>
+        void UpdateRAMParameterValuesToActiveGp(string configurationId);
+        /// <summary>Brings the kept values of the active configuration back into RAM.</summary>
+        void UpdateOperateSettingsRAMParameter();
     }
 
     /// <summary>Tells the parameters manager whether a value change comes from an upload, and for which configuration.</summary>
@@ -41,6 +45,8 @@ namespace Ps2ParametersManager
         public IList<IModel> GetModels() { return brick.GetModels(); }
         public bool SetActiveConfiguration(Ps2ParametersManagerBrick.eConfId configurationId) { return brick.SetActiveConfiguration(configurationId); }
         public Ps2ParametersManagerBrick.eConfId GetActiveConfiguration() { return brick.GetActiveConfiguration(); }
+        public void UpdateRAMParameterValuesToActiveGp(string configurationId) { brick.UpdateRAMParameterValuesToActiveGp(configurationId); }
+        public void UpdateOperateSettingsRAMParameter() { brick.UpdateOperateSettingsRAMParameter(); }
     }
 
     public class Ps2ParametersManagerBrick : ParametersManagerBrick, IPs2ParametersManagerPort
@@ -82,9 +88,27 @@ namespace Ps2ParametersManager
                 {
                     return true;
                 }
+                UpdateRAMParameterValuesToActiveGp(_ValuesConfigurationId);
+                activeGPId = configurationId;
+                UpdateOperateSettingsRAMParameter();
+                return true;
+            }
+        }
+
+        public void UpdateRAMParameterValuesToActiveGp(string configurationId)
+        {
+            lock (storedValues)
+            {
                 storedValues[activeGPId] = ValueAttributes().ToDictionary(attribute => attribute.Parent.Id, attribute => attribute.AsObject());
+            }
+        }
+
+        public void UpdateOperateSettingsRAMParameter()
+        {
+            lock (storedValues)
+            {
                 Dictionary<string, object> values;
-                if (storedValues.TryGetValue(configurationId, out values))
+                if (storedValues.TryGetValue(activeGPId, out values))
                 {
                     foreach (IAttribute attribute in ValueAttributes())
                     {
@@ -95,8 +119,6 @@ namespace Ps2ParametersManager
                         }
                     }
                 }
-                activeGPId = configurationId;
-                return true;
             }
         }
 

@@ -27,7 +27,7 @@ namespace DeviceServices.Common.Tests
             return host.EnvironmentParametersManager.GetAttribute("MDL#Environment|CFG#States|CFG#DeviceStates|PRM#" + id + "|ATB#value").AsObject();
         }
 
-        private static string ResourceText(string name)
+        internal static string ResourceText(string name)
         {
             return (string)typeof(ServiceTools).Assembly.GetType("ATV71Dtm.Drive.DeviceServices.Common.Properties.Resource")
                 .GetProperty(name, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).GetValue(null);
