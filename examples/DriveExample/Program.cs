@@ -24,6 +24,7 @@ namespace DriveExample
             RunTheSynchronizedMode(host);
             SynchronizeTheDriveStates(new DriveHost());
             TransferTheConfiguration(new DriveHost());
+            ApplyAndReadControlParameters(new DriveHost());
             return 0;
         }
 
@@ -152,6 +153,32 @@ namespace DriveExample
         private static ParametersManager.Valorizations.Attributes.IAttribute DriveValue(DriveHost host, string parameterId)
         {
             return host.DriveParametersManager.GetAttribute("MDL#DeviceParameters|CFG#RAM|PRM#" + parameterId + "|ATB#Value");
+        }
+
+        private static void ApplyAndReadControlParameters(DriveHost host)
+        {
+            Console.WriteLine("== Control parameters");
+            string controlParameters =
+                "<CetControlParameters>" +
+                "<ParameterGroup id='EthernetParameters' lockedForChanges='false'>" +
+                "<Parameter id='IPAddress' value='127.0.0.2' lockedForChanges='true'/>" +
+                "<Parameter id='GatewayAddress' value='127.0.0.1' lockedForChanges='false'/>" +
+                "<Parameter id='Subnet' value='255.0.0.0' lockedForChanges='false'/>" +
+                "<Parameter id='DHCPEnabled' value='false' lockedForChanges='false'/>" +
+                "<Parameter id='DeviceName' value='Axis-1' lockedForChanges='false'/>" +
+                "</ParameterGroup>" +
+                "<ParameterGroup id='ParameterList' lockedForChanges='false'>" +
+                "<Parameter id='ACC' value='45' lockedForChanges='true'/>" +
+                "<Parameter id='XYZ' value='1' lockedForChanges='false'/>" +
+                "</ParameterGroup>" +
+                "</CetControlParameters>";
+            Console.WriteLine("apply: {0}", host.DriveDevice.ExecuteSynchronousDeviceService("SetCurrentControlParameters", controlParameters)[0]);
+            foreach (string parameterId in new[] { "IPC1", "IPC2", "IPC3", "IPC4", "IPG4", "IPM1", "IPM", "PAN0", "PAN1", "PAN2", "ACC" })
+            {
+                ParametersManager.Valorizations.Attributes.IAttribute locked = host.DriveParametersManager.GetAttribute("MDL#DeviceParameters|CFG#RAM|PRM#" + parameterId + "|ATB#readonly");
+                Console.WriteLine("{0}: {1}{2}", parameterId, DriveValue(host, parameterId).AsString(), locked != null && locked.AsBoolean() ? " (locked)" : "");
+            }
+            Console.WriteLine("read back: {0}", host.DriveDevice.ExecuteSynchronousDeviceService("GetCurrentControlParameters")[0]);
         }
     }
 }

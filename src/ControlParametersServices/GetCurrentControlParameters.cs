@@ -12,7 +12,6 @@ using ParametersManager.Valorizations.Parameters;
 
 using DD.SysDev.Architecture;
 using DD.SysDev;
-using DD.SysDev.System;
 
 namespace ATV71Dtm.Drive.DeviceServices.Common.ControlParametersServices
 {

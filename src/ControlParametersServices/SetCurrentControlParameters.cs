@@ -5,10 +5,8 @@ using System.Xml;
 using System.Globalization;
 using System.Text;
 using ArchitectureLayer.Services;
-using ArchitectureLayer.Architecture.Elements;
 using ArchitectureLayer.Architecture.Attributes;
 using DD.SysDev.Architecture;
-using DD.SysDev.System;
 using ParametersManager.Architecture;
 using ParametersManager.Valorizations;
 using ParametersManager.Valorizations.Parameters;
@@ -438,6 +436,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.ControlParametersServices
 						{
 							iParam.ParameterLockStatus = false;
 						}
+						userControlParameterList += "<Parameter id= '" + iParam.ParameterCode + "' value= '" + iParam.ParameterValue + "' lastError= '" + iParam.LastError +
+							"' lastErrorMessage= '" + iParam.LastErrorMessage + "' lockedForChanges = " + "'"+ iParam.ParameterLockStatus + "'" +"/>";
 					}
 					else
 					{
@@ -849,7 +849,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.ControlParametersServices
 							{
 								defaultParam.GetAttribute(VALUE_ATTRIBUTE).ChangeFromHexString(this, "0");
 							}
-							IAttribute readOnlyAttribute = defaultParam.GetAttribute("ReadOnly");
+							IAttribute readOnlyAttribute = defaultParam.GetAttribute("readonly");
 							if (readOnlyAttribute != null)
 							{
 								// The lock text is lower-cased so "True"/"False" from the XML can
@@ -886,7 +886,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.ControlParametersServices
 							{
 								defaultParam.GetAttribute(VALUE_ATTRIBUTE).ChangeFromString(this, paramValueToUpdate);
 							}
-							IAttribute readOnlyAttribute = defaultParam.GetAttribute("ReadOnly");
+							IAttribute readOnlyAttribute = defaultParam.GetAttribute("readonly");
 							if (readOnlyAttribute != null)
 							{
 								readOnlyAttribute.ChangeFromString(this, lockStatus.ToLowerInvariant());
@@ -922,7 +922,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.ControlParametersServices
 							// The part index advances only when a parameter is actually written,
 							// so a skipped code shifts the later parts onto the following codes.
 							parameter.GetAttribute(VALUE_ATTRIBUTE).ChangeFrom(this, ipParts[i++]);
-							IAttribute readOnlyAttribute = valueAttribute.GetProperty("ReadOnly");
+							IAttribute readOnlyAttribute = valueAttribute.GetProperty("readonly");
 							if (readOnlyAttribute != null)
 							{
 								readOnlyAttribute.ChangeFromString(this, lockForChanges.ToLowerInvariant());

@@ -1,6 +1,7 @@
 // Stand-in for the host's setup of a drive device type manager: it builds the kernel of domain
 // "ATV71", registers the DtmStorage service, loads the parameter models from Data/, puts the
-// drive device below the system device (with its functions manager and "Disconnect" service),
+// drive device below the system device (with its functions manager and "Disconnect" service;
+// the drive device creates the library's default services and gets the drive DTM's transfers),
 // connects the drive DTM's tools to a simulated drive, and plays the host's command panel
 // (Command_Stop stops the drive, Command_Disconnect closes the connection).
 using System;
@@ -93,6 +94,7 @@ namespace DriveStandIn
             DriveDevice.RegisterDeviceService(DriveTransferService.UploadServiceId, new DriveTransferService(this, true));
             DriveDevice.RegisterDeviceService(DriveTransferService.DownloadServiceId, new DriveTransferService(this, false));
             DriveDevice.RegisterDeviceService(DriveBasicModeUploadService.ServiceId, new DriveBasicModeUploadService(this));
+            DriveDevice.CreateDefaultServices(typeof(ServiceTools).Assembly);
 
             CommandPanel("Command_Stop").ValueChanged += (sender, command) =>
             {

@@ -189,6 +189,24 @@ namespace ArchitectureLayer.Services
         }
     }
 
+    /// <summary>A service run as Execute: DecodeParameters, then ExecuteService, then EncodeResult.</summary>
+    public abstract class InputService : SynchronousService
+    {
+        protected InputService(string serviceId, IServiceOwner serviceOwner)
+            : base(serviceId, serviceOwner)
+        {
+        }
+
+        protected abstract object[] DecodeParameters(object[] parameters);
+        protected abstract object[] ExecuteService(object[] parameters);
+        protected abstract object[] EncodeResult(object[] parameters);
+
+        protected override object[] DoExecute(params object[] args)
+        {
+            return EncodeResult(ExecuteService(DecodeParameters(args)));
+        }
+    }
+
     /// <summary>
     /// A service that runs RunOnce on its own thread every LoopPeriod until it is asked to stop:
     /// BeforeRun comes first (the loop runs only when it answers true), AfterRun last.
@@ -268,5 +286,20 @@ namespace ArchitectureLayer.Services
                 loopThread.Join();
             }
         }
+    }
+}
+
+namespace ArchitectureLayer.Architecture.Attributes
+{
+    /// <summary>Marks a service that a device creates by itself and runs by id.</summary>
+    [AttributeUsage(AttributeTargets.Class, Inherited = false)]
+    public sealed class DefaultServiceAttribute : Attribute
+    {
+        public DefaultServiceAttribute(bool isDefaultService)
+        {
+            IsDefaultService = isDefaultService;
+        }
+
+        public bool IsDefaultService { get; private set; }
     }
 }

@@ -3,9 +3,12 @@
 // device at the root with its functions manager, which shows the dialogs registered for panels.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using ArchitectureLayer.Architecture;
+using ArchitectureLayer.Architecture.Attributes;
 using ArchitectureLayer.Services;
 using GUILibraryInterfaces.DialogBox;
 using ParametersManager.Architecture;
@@ -105,6 +108,25 @@ namespace DD.SysDev.Architecture
                     launcher.NotifyAsynchronousServiceExecutionFinished(serviceId, this, result);
                 }
             });
+        }
+
+        /// <summary>
+        /// Finds the services marked [DefaultService(true)] in these assemblies, creates each with
+        /// this device as owner, and registers it under its id, as the framework does.
+        /// </summary>
+        public void CreateDefaultServices(params Assembly[] assemblies)
+        {
+            foreach (Type type in assemblies.SelectMany(assembly => assembly.GetTypes()))
+            {
+                DefaultServiceAttribute marker = (DefaultServiceAttribute)Attribute.GetCustomAttribute(type, typeof(DefaultServiceAttribute));
+                ConstructorInfo constructor = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { GetType() }, null)
+                    ?? type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(DeviceBrick) }, null);
+                if (marker != null && marker.IsDefaultService && !type.IsAbstract && constructor != null)
+                {
+                    SynchronousService service = (SynchronousService)constructor.Invoke(new object[] { this });
+                    RegisterDeviceService(service.Id, service);
+                }
+            }
         }
 
         /// <summary>Puts a device in a slot below this one.</summary>

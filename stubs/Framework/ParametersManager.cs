@@ -251,11 +251,23 @@ namespace ParametersManager.Valorizations
             throw new ArgumentException("unknown node type " + nodeType);
         }
 
+        /// <summary>Adds (or redefines) an attribute of the class its data type calls for.</summary>
         public ValueAttribute AddAttribute(string id, IDataType dataType, object value)
         {
-            ValueAttribute attribute = (ValueAttribute)GetOrAddChild(ElementPath._AttributeNode, id);
-            attribute.Define(dataType, value);
-            return attribute;
+            lock (children)
+            {
+                ValueAttribute attribute = FindChild(ElementPath._AttributeNode, id) as ValueAttribute;
+                if (attribute == null)
+                {
+                    attribute = dataType is AbstractEnumType ? new ParametersManager.Valorizations.Attributes.Enum.EnumValueAttribute(id, this, PMId)
+                        : dataType is Mixed.MixedType<UInt16> ? new ParametersManager.Valorizations.Attributes.Mixed.UInt16MixedAttribute(id, this, PMId)
+                        : dataType is Mixed.MixedType<Int16> ? new ParametersManager.Valorizations.Attributes.Mixed.Int16MixedAttribute(id, this, PMId)
+                        : new ValueAttribute(id, this, PMId);
+                    children.Add(attribute);
+                }
+                attribute.Define(dataType, value);
+                return attribute;
+            }
         }
 
         public IExtendedAttribute GetAttribute(string id)
@@ -485,6 +497,42 @@ namespace ParametersManager.Valorizations.Attributes
     }
 }
 
+namespace ParametersManager.Valorizations.Attributes.Enum
+{
+    /// <summary>An attribute whose values are named by codes.</summary>
+    public interface IEnumerableAttribute : IAttribute
+    {
+    }
+
+    public class EnumValueAttribute : ValueAttribute, IEnumerableAttribute
+    {
+        public EnumValueAttribute(string id, Element parent, string pmId)
+            : base(id, parent, pmId)
+        {
+        }
+    }
+}
+
+namespace ParametersManager.Valorizations.Attributes.Mixed
+{
+    /// <summary>Attributes of mixed data types, 16 bits unsigned and signed.</summary>
+    public class UInt16MixedAttribute : ValueAttribute
+    {
+        public UInt16MixedAttribute(string id, Element parent, string pmId)
+            : base(id, parent, pmId)
+        {
+        }
+    }
+
+    public class Int16MixedAttribute : ValueAttribute
+    {
+        public Int16MixedAttribute(string id, Element parent, string pmId)
+            : base(id, parent, pmId)
+        {
+        }
+    }
+}
+
 namespace ParametersManager.Valorizations.Parameters
 {
     public interface IParameter : IElement
@@ -620,6 +668,7 @@ namespace ParametersManager.Architecture
     public interface IParametersManagerPort
     {
         IElement GetElement(string relativePath);
+        IAttribute GetAttribute(string relativePath);
         IModel GetModel(string modelId);
         IList<IModel> GetModels();
     }
