@@ -38,10 +38,40 @@ namespace ArchitectureLayer.Architecture
         object[] Execute(params object[] args);
     }
 
+    /// <summary>Services kept by id and run by id.</summary>
+    public class ServicesById
+    {
+        private readonly Dictionary<string, ISynchronousInternalService> services = new Dictionary<string, ISynchronousInternalService>();
+
+        public void Register(string id, ISynchronousInternalService service)
+        {
+            lock (services) { services[id] = service; }
+        }
+
+        public bool Contains(string id)
+        {
+            lock (services) { return id != null && services.ContainsKey(id); }
+        }
+
+        /// <summary>Runs the service of that id: null when there is none.</summary>
+        public object[] Execute(string id, object[] args)
+        {
+            ISynchronousInternalService service;
+            lock (services)
+            {
+                if (id == null || !services.TryGetValue(id, out service))
+                {
+                    return null;
+                }
+            }
+            return service.Execute(args);
+        }
+    }
+
     public class Kernel : IKernel, IElementsProvider, IServicesManager
     {
         private readonly Dictionary<string, object> elements = new Dictionary<string, object>();
-        private readonly Dictionary<string, ISynchronousInternalService> services = new Dictionary<string, ISynchronousInternalService>();
+        private readonly ServicesById services = new ServicesById();
 
         /// <summary>Events and errors notified to the host, in order, for a caller to read back.</summary>
         public readonly List<KeyValuePair<string, object>> NotifiedEvents = new List<KeyValuePair<string, object>>();
@@ -87,25 +117,17 @@ namespace ArchitectureLayer.Architecture
 
         public void RegisterSynchronousService(string id, ISynchronousInternalService service)
         {
-            lock (services) { services[id] = service; }
+            services.Register(id, service);
         }
 
         public bool SynchronousServiceRegistered(string id)
         {
-            lock (services) { return services.ContainsKey(id); }
+            return services.Contains(id);
         }
 
         public object[] ExecuteInternalService(string id, params object[] args)
         {
-            ISynchronousInternalService service;
-            lock (services)
-            {
-                if (!services.TryGetValue(id, out service))
-                {
-                    return null;
-                }
-            }
-            return service.Execute(args);
+            return services.Execute(id, args);
         }
 
         public void NotifyEvent(string name, object payload)

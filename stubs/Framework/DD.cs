@@ -54,7 +54,7 @@ namespace DD.SysDev.Architecture
         public ParametersManagerBrick parametersManager;
         public ParametersManagerBrick extraDataParametersManager;
         private readonly Dictionary<string, IDeviceBrick> subDevices = new Dictionary<string, IDeviceBrick>();
-        private readonly Dictionary<string, ISynchronousInternalService> services = new Dictionary<string, ISynchronousInternalService>();
+        private readonly ServicesById services = new ServicesById();
 
         public DeviceBrick(IKernel kernel, string slotId, ParametersManagerBrick parametersManager, IProtocolsManagerPort protocolsManager)
         {
@@ -75,26 +75,18 @@ namespace DD.SysDev.Architecture
 
         public void RegisterDeviceService(string serviceId, ISynchronousInternalService service)
         {
-            lock (services) { services[serviceId] = service; }
+            services.Register(serviceId, service);
         }
 
         public bool SynchronousServiceExists(string serviceId)
         {
-            lock (services) { return services.ContainsKey(serviceId); }
+            return services.Contains(serviceId);
         }
 
         /// <summary>Runs a service of the device by id: null when it has none of that id.</summary>
         public object[] ExecuteSynchronousDeviceService(string serviceId, params object[] arguments)
         {
-            ISynchronousInternalService service;
-            lock (services)
-            {
-                if (!services.TryGetValue(serviceId, out service))
-                {
-                    return null;
-                }
-            }
-            return service.Execute(arguments);
+            return services.Execute(serviceId, arguments);
         }
 
         /// <summary>Runs a service of the device on another thread and tells the launcher its result.</summary>
