@@ -737,11 +737,6 @@ namespace ParametersManager.Architecture
             return GetElement(relativePath) as IAttribute;
         }
 
-        public IParameter GetParameter(string relativePath)
-        {
-            return GetElement(relativePath) as IParameter;
-        }
-
         public void Load(TextReader reader)
         {
             string line;
