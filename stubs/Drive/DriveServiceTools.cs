@@ -10,6 +10,7 @@ using ATV71Dtm.Drive.DeviceServices.Common.Tools;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager;
 using DD.SysDev.Architecture;
 using ParametersManager.Descriptors.DataTypes;
+using ParametersManager.Descriptors.DataTypes.Enums;
 using ParametersManager.Valorizations.Attributes;
 using ParametersManager.Valorizations.Groups;
 using ParametersManager.Valorizations.Parameters;
@@ -245,9 +246,11 @@ namespace DriveStandIn
             return success;
         }
 
+        /// <summary>An enum parameter's code is written as its number.</summary>
         public override bool DownloadParameterValue(IParameter parameter, string valueString, IDataType valueDataType)
         {
-            string hex = _ConvertValueToHexadecimalString(valueString, valueDataType);
+            AbstractEnumType enumType = valueDataType as AbstractEnumType;
+            string hex = _ConvertValueToHexadecimalString(enumType == null ? valueString : enumType.Parse(valueString), valueDataType);
             if (hex == null || !IsConnected)
             {
                 return false;

@@ -128,6 +128,13 @@ namespace DriveStandIn
             transfer = new DriveTransfer(ServiceTools, Ps2ParametersManager, isUpload);
         }
 
+        /// <summary>Each transfer goes parameter by parameter while the host's communication is downgraded.</summary>
+        protected override object[] DoExecute(params object[] arguments)
+        {
+            DowngradeMode = DowngradedCom();
+            return base.DoExecute(arguments);
+        }
+
         protected override ConfigurationTools.ConfigurationMode GetConfMode()
         {
             return ConfigurationTools._GetLocalConfigurationMode(Ps2ParametersManager);
@@ -156,6 +163,13 @@ namespace DriveStandIn
             OBTransferGroupId = DriveTransfer.OptionBoardGroupId;
             TransferProgressTitle = ServiceId;
             transfer = new DriveTransfer(ServiceTools, Ps2ParametersManager, true);
+        }
+
+        /// <summary>Each transfer goes parameter by parameter while the host's communication is downgraded.</summary>
+        protected override object[] DoExecute(params object[] arguments)
+        {
+            DowngradeMode = DowngradedCom();
+            return base.DoExecute(arguments);
         }
 
         protected override bool CheckConnectionClosed() { return !ServiceTools.IsConnected; }

@@ -52,6 +52,26 @@ namespace DeviceServices.Common.Tests
         }
 
         [Fact]
+        public void TransfersParameterByParameterWhenTheCommunicationIsDowngraded()
+        {
+            host.EnvironmentParametersManager.GetAttribute("MDL#Environment|CFG#States|CFG#AdditionnalStates|CFG#CommunicationMode|PRM#DowngradedCom|ATB#value").ChangeFrom(this, true);
+            host.Drive.RemoveFile("MOTION");
+            host.Drive.RemoveFile("CONTROL");
+            Value("DEC").ChangeFrom(this, (ushort)66);
+            Value("CHCF").ChangeFromString(this, "SEP");
+
+            Assert.Equal(new object[] { true }, Run("Download"));
+            Assert.Equal(66, host.Drive.GetRegister(9002));
+            Assert.Equal(2, host.Drive.GetRegister(8401));
+
+            host.Drive.SetRegister(9001, 44);
+            host.Drive.SetRegister(8401, 3);
+            Assert.Equal(new object[] { true }, Run("Upload"));
+            Assert.Equal((ushort)44, Value("ACC").AsObject());
+            Assert.Equal("IO", Value("CHCF").AsString());
+        }
+
+        [Fact]
         public void TransfersEachConfigurationInMultiConfigurationMode()
         {
             Value("CNF1").ChangeFrom(this, (ushort)1);
