@@ -739,7 +739,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.CompatibilityDialogBoxes
             var fromDriveParamValue = testedParam.GetAttribute("Value");
             try
             {
-               if (testedParam != null)
+               if (testedParam != null && serviceTools.Connect())
                {
                   if (serviceTools.LockDevice(LockStates.Read))
                   {
@@ -754,6 +754,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.CompatibilityDialogBoxes
             finally
             {
                serviceTools.UnlockDevice();
+               serviceTools.Disconnect();
             }
             // Only DCB and DEC are mirrored into the model. Other states leave the model's
             // attribute as it was.

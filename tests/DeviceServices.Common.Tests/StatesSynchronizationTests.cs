@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -112,6 +113,38 @@ namespace DeviceServices.Common.Tests
             }
             Assert.False(host.SystemDevice.IsInSynchroMode);
             Assert.False(host.ServiceTools.IsConnected);
+        }
+
+        [Fact]
+        public void TheFirmwareCheckDisconnectsOnlyOnceTheDriveHasDecelerated()
+        {
+            host.Drive.SetRegister(3050, 262);
+            host.Drive.SetRegister(3051, 262);
+            host.RunMotor(200);
+            List<string> events = new List<string>();
+            Thread decelerating = new Thread(() =>
+            {
+                Thread.Sleep(2000);
+                lock (events) { events.Add("HMIS left DEC"); }
+                host.Drive.SetRegister(SimulatedDrive.HmisAddress, SimulatedDrive.HmisReady);
+            });
+            host.CommandPanel("State_Running").ValueChanged += (sender, running) =>
+            {
+                if (!running.AsBoolean())
+                {
+                    host.Drive.SetRegister(SimulatedDrive.HmisAddress, 6);
+                    decelerating.Start();
+                }
+            };
+            host.CommandPanel("State_IsConnected").ValueChanged += (sender, connected) =>
+            {
+                lock (events) { events.Add(connected.AsBoolean() ? "connected" : "disconnected"); }
+            };
+
+            states.Execute(true);
+            decelerating.Join();
+
+            Assert.Equal(new[] { "HMIS left DEC", "disconnected" }, events);
         }
 
         [Fact]
