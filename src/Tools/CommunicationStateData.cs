@@ -22,7 +22,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
         {
             get
             {
-                lock (stateLock) { return hasCommunicationLoss; }
+                lock (stateLock)
+                {
+                    return hasCommunicationLoss;
+                }
             }
             set
             {
@@ -45,11 +48,17 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
         {
             get
             {
-                lock (stateLock) { return communicationLossAutoReset; }
+                lock (stateLock)
+                {
+                    return communicationLossAutoReset;
+                }
             }
             set
             {
-                lock (stateLock) { communicationLossAutoReset = value; }
+                lock (stateLock)
+                {
+                    communicationLossAutoReset = value;
+                }
             }
         }
     }

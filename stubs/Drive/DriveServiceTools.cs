@@ -32,8 +32,6 @@ namespace DriveStandIn
             ParametersManager = device.ParametersManager;
         }
 
-        public SimulatedDrive Drive { get { return drive; } }
-
         public override bool IsConnected
         {
             get { return isConnected; }

@@ -185,12 +185,10 @@ namespace ArchitectureLayer.Services
         protected SynchronousService(string serviceId, IServiceOwner serviceOwner)
         {
             Id = serviceId;
-            Owner = serviceOwner;
             kernel = serviceOwner == null ? null : serviceOwner.Kernel;
         }
 
         public string Id { get; private set; }
-        public IServiceOwner Owner { get; private set; }
 
         public IKernel Kernel
         {
@@ -244,14 +242,10 @@ namespace ArchitectureLayer.Services
 
         protected AsynchronousServiceLoop(string serviceId, IServiceOwner serviceOwner)
         {
-            Id = serviceId;
-            Owner = serviceOwner;
             kernel = serviceOwner == null ? null : serviceOwner.Kernel;
             LoopPeriod = 50;
         }
 
-        public string Id { get; private set; }
-        public IServiceOwner Owner { get; private set; }
         public int LoopPeriod { get; set; }
 
         /// <summary>What AfterRun answered, once the loop is over.</summary>

@@ -1,4 +1,3 @@
-using ArchitectureLayer.Architecture;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools;
 using ATV71Dtm.Services.Common.Common.DataStorageTools;
 using ATV71Dtm.Services.Common.Common.DtmStorage;
@@ -26,23 +25,23 @@ namespace DeviceServices.Common.Tests
         [Fact]
         public void StoreRulesKeepReadOnlyAndExistingEntries()
         {
-            IKernel kernel = new DriveHost().Kernel;
+            DriveHost host = new DriveHost();
+            ServiceTools tools = host.ServiceTools;
             object readOnlyData = new object(), existing = new object(), other = new object();
             int created = 0;
             IDataParameterLessCreator creator = new DataParameterLessCreatorDefault(() => { created++; return new object(); });
 
-            kernel.ServicesManager.ExecuteInternalService("DtmStorage", TransferType.Store, "ro", readOnlyData, true);
-            object[] refused = kernel.ServicesManager.ExecuteInternalService("DtmStorage", TransferType.Store, "ro", other, false);
-            kernel.ServicesManager.ExecuteInternalService("DtmStorage", TransferType.GetWithStore, "kept", existing);
-            object[] kept = kernel.ServicesManager.ExecuteInternalService("DtmStorage", TransferType.GetWithStore, "kept", other);
-            object createdData = DataStorageTools._GetDtmDataWithCreate(kernel, "made", creator);
-
-            Assert.Same(readOnlyData, refused[0]);
-            Assert.Same(existing, kept[0]);
-            Assert.Same(createdData, DataStorageTools._GetDtmDataWithCreate(kernel, "made", creator));
-            Assert.Equal(1, created);
-            Assert.Null(DataStorageTools._GetDtmData(kernel, "absent"));
-            Assert.Null(DataStorageTools._GetDtmData(null, "made"));
+            Assert.True(tools.StoreDtmData("ro", readOnlyData, true));
+            Assert.False(tools.StoreDtmData("ro", other));
+            Assert.Same(readOnlyData, tools.GetDtmData("ro"));
+            Assert.Same(existing, tools.GetDtmDataWithStore("kept", existing));
+            Assert.Same(existing, ServiceTools._GetDtmDataWithStore(host.Kernel, "kept", other));
+            object createdData = tools.GetDtmDataWithCreate("made", creator);
+            Assert.Same(createdData, ServiceTools._GetDtmDataWithCreate(host.Kernel, "made", creator));
+            Assert.NotSame(createdData, new DriveHost().ServiceTools.GetDtmDataWithCreate("made", creator));
+            Assert.Equal(2, created);
+            Assert.Null(tools.GetDtmData("absent"));
+            Assert.Null(ServiceTools._GetDtmData(null, "made"));
         }
 
         [Fact]

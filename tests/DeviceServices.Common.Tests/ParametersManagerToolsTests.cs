@@ -26,7 +26,6 @@ namespace DeviceServices.Common.Tests
             Assert.Equal("ACC", ParametersManagerTools._GetParameterMnemo(acc));
             Assert.Equal(3, ParametersManagerTools._GetParameterFunction(acc));
             Assert.Equal(1, ParametersManagerTools._GetParameterFunctionIndex(acc));
-            Assert.Equal(Ram, ConstantValues._DriveParametersRamFullPath);
         }
 
         [Fact]

@@ -51,7 +51,7 @@ namespace DeviceServices.Common.Tests
         }
 
         [Fact]
-        public void ALoopEndedByACommunicationLossRequestsTheEndToo()
+        public void ACommunicationLossStopsTheLoopAndTheModeStaysManagedUntilEnded()
         {
             DriveHost host = new DriveHost();
             host.StartSynchronizedMode();

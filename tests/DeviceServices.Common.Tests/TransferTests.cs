@@ -97,6 +97,7 @@ namespace DeviceServices.Common.Tests
         {
             host.Drive.RemoveFile("CONTROL");
             Assert.Equal(new object[] { false }, Run("Upload"));
+            Assert.Equal(new object[] { false }, Run("UploadInBasicMode"));
             Assert.Null(host.Drive.LockId);
 
             host.Drive.IsReachable = false;
