@@ -416,13 +416,13 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
                         // The concrete service decides whether every connection opened during the
                         // run has been closed.
                         bool allConnectionClosed = CheckConnectionClosed();
-                        if (allConnectionClosed == false)
+                        if (allConnectionClosed == false && TransfertDebugLogger.IsWarnEnabled)
                         {
-                            string.Format(
+                            TransfertDebugLogger.Warn(string.Format(
                                 CultureInfo.InvariantCulture,
                                 _ConnectionNotClosed,
                                 GetType().FullName,
-                                _FunctionNameDoExecute);
+                                _FunctionNameDoExecute));
                         }
                         returnResult = (returnResult) ? allConnectionClosed : false;
                     }
@@ -617,9 +617,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
             }
             
             result = ServiceTools.Connect();
-            if (result && !transferDuringSynchroMode)
+            if (!transferDuringSynchroMode)
             {
-                ChangeStateTo(_OnLineStateId);
+                ChangeStateTo(result ? _OnLineStateId : _OffLineStateId);
             }
 
             return result;
@@ -988,7 +988,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
                                     }
                                 }
                                 // Transfer option board parameters from PM to drive option board
-                                TransferDriveOptionBoardParameters(OBTransferGroupId);
+                                result &= TransferDriveOptionBoardParameters(OBTransferGroupId);
                             }
                         }
                         finally
@@ -1125,11 +1125,12 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
         }
         /// <summary>
         /// This runs only if at least one option board slot reports a name other than "None". It
-        /// always returns true. The transferGroupID argument is not used, and OBTransferGroupId is
-        /// read instead.
+        /// returns false only when the blocks could not be transferred. The transferGroupID
+        /// argument is not used, and OBTransferGroupId is read instead.
         /// </summary>
         protected virtual bool TransferDriveOptionBoardParameters(string transferGroupID)
         {
+            bool result = true;
             IAttribute o1ctName, o2ctName;
             GetOptionBoardValue(out o1ctName, out o2ctName);
 
@@ -1149,13 +1150,13 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
                             // then sorts this list in place.
                             List<IParameter> transferGroupLbelList = (List<IParameter>)transferGroupLbel.GetParameters();
                             List<List<IParameter>> blocksOfParameters = CreateBlocksOfParameters(transferGroupLbelList);
-                            TransferListOfParameters(blocksOfParameters);
+                            result = TransferListOfParameters(blocksOfParameters);
                         }
                     }
                 }
             }
 
-            return true;
+            return result;
         }
 
         /// <summary>

@@ -503,10 +503,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.Communication
                         }
 
                         bool connectionStatusResult = CheckConnectionClosed();
-                        if (!connectionStatusResult)
+                        if (!connectionStatusResult && TransfertDebugLogger.IsWarnEnabled)
                         {
-                            // The formatted message is built but not used.
-                            string.Format(CultureInfo.InvariantCulture, _ConnectionNotClosed, GetType().FullName, _FunctionNameDoExecute);
+                            TransfertDebugLogger.Warn(string.Format(CultureInfo.InvariantCulture, _ConnectionNotClosed, GetType().FullName, _FunctionNameDoExecute));
                         }
 
 
@@ -720,7 +719,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.Communication
             bool result = true;
 
             // In synchronisation mode the shared connection status attribute is left untouched;
-            // otherwise it moves to 2 while connecting and to 1 once connected.
+            // otherwise it moves to 2 while connecting, then to 1 once connected or back to 0.
             if (transferDuringSynchroMode == false)
             {
                 ChangeStateTo(2); ;
@@ -728,9 +727,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.Communication
 
             result = serviceTools.Connect();
 
-            if (result && transferDuringSynchroMode == false)
+            if (transferDuringSynchroMode == false)
             {
-                ChangeStateTo(1); ;
+                ChangeStateTo(result ? 1u : 0u); ;
             }
 
             return result;
@@ -1070,8 +1069,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.Communication
                                 }
 
                                 // Option-board parameters are sent after all configurations, even
-                                // if one failed, and their result is not checked.
-                                TransferDriveOptionBoardParameters(OBTransferGroupId);
+                                // if one failed, and a failure fails the transfer.
+                                result &= TransferDriveOptionBoardParameters(OBTransferGroupId);
                             }
                             // Releases the lock taken for this group, whether or not the transfer
                             // succeeded.
@@ -1208,6 +1207,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.Communication
 
         protected virtual bool TransferDriveOptionBoardParameters(string transferGroupID)
         {
+            bool result = true;
 
             IAttribute Option1CtNameAtt;
             IAttribute OptionCt2NameAtt;
@@ -1238,7 +1238,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.Communication
 
                             List<List<IParameter>> outputBlocs = CreateBlocksOfParameters(moduleParameters);
 
-                            TransferListOfParameters(outputBlocs);
+                            result = TransferListOfParameters(outputBlocs);
 
                         }
 
@@ -1246,8 +1246,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.Communication
                     }
                 }
             }
-            // Always reports success, whatever the block transfer returned.
-            return true;
+            return result;
 
         }
 

@@ -339,8 +339,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.CompatibilityDialogBoxes
                {
                   SetIsCommandDisconnectDueToFirmwareInconsistencyAttribute(true);
                   SetCommandState(ATTRIBUTE_COMMAND_DISCONNECT, true);
-                  // This blocks until the connected state reads false. It has no timeout and
-                  // always returns true.
+                  // This blocks until the connected state reads false, or for at most 40 polls.
+                  // It always returns true.
                   succeed = WaitTheStateChange(false, ATTRIBUTE_COMMAND_IS_CONNECTED);
                }
             }
@@ -553,8 +553,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.CompatibilityDialogBoxes
 
       /// <summary>
       /// The timer first fires after 1 s, then every 250 ms, until HMIS is neither deceleration nor
-      /// DC injection. The wait has no timeout. Timer callbacks run on pool threads and can
-      /// overlap, and Dispose does not wait for one already running.
+      /// DC injection. The wait has no timeout. Timer callbacks run on pool threads one at a time,
+      /// and Dispose does not wait for one already running.
       /// </summary>
       private bool WaitTheHMISStateChange()
       {
@@ -573,7 +573,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.CompatibilityDialogBoxes
       }
 
       /// <summary>
-      /// Polls the attribute every 250 ms after a 1 s delay until it equals waitingValue.
+      /// Polls the attribute every 250 ms after a 1 s delay until it equals waitingValue, or 40
+      /// times at most.
       /// </summary>
       private bool WaitTheStateChange(bool waitingValue, string attributePath)
       {
@@ -685,7 +686,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.CompatibilityDialogBoxes
                ParametersManager.Valorizations.Attributes.IAttribute result = device.extraDataParametersManager.GetAttribute(path);
                bool state = result.AsBoolean();
                invokeCount++;
-               if (state == valuerWaiting)
+               if (state == valuerWaiting || invokeCount >= maxCount)
                {
                   invokeCount = 0;
                   autoEvent.Set();
@@ -723,11 +724,15 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.CompatibilityDialogBoxes
          public void CheckHMISStatus(Object stateInfo)
          {
             AutoResetEvent autoEvent = (AutoResetEvent)stateInfo;
-            uint value = GetHMISValue();
-            // A failed read yields 0, which counts as settled and releases the wait.
-            if (value != (uint)EnumHMIS.Decceleration && value != (uint)EnumHMIS.CurrentDCInjection)
+            // Overlapping callbacks take turns, so none unlocks the drive under another's read.
+            lock (this)
             {
-               autoEvent.Set();
+               uint value = GetHMISValue();
+               // A failed read yields 0, which counts as settled and releases the wait.
+               if (value != (uint)EnumHMIS.Decceleration && value != (uint)EnumHMIS.CurrentDCInjection)
+               {
+                  autoEvent.Set();
+               }
             }
          }
 

@@ -74,9 +74,12 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Connect
 					this.synchronizedModeManager = SynchronizedModeManager._GetSynchronizedModeManager(kernel);
 					if (null == this.synchronizedModeManager)
 					{
-						// The message is built but is not logged or thrown, so a missing manager
-						// is seen only through a null result.
+						// A missing manager is logged and seen through a null result.
 						string message = string.Format(CultureInfo.InvariantCulture, _ErrorMsgCanNotFindSynchronizedModeManager, this.GetType().FullName, _FunctionNameSynchronizedModeManager);
+						if (SynchronizedModeDebugLogger.IsErrorEnabled)
+						{
+							SynchronizedModeDebugLogger.Error(message);
+						}
 					}
 				}
 				return this.synchronizedModeManager;
@@ -89,9 +92,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Connect
 		/// </summary>
 		private bool RegisterToSynchronizedModeManager()
 		{
-			// Throws if no synchronized-mode manager can be found, because this property can
+			// Fails if no synchronized-mode manager can be found, because this property can
 			// return null.
-			bool result = this.SynchronizedModeManager.AddStopRequiredEvent(stopRequiredEvent);
+			bool result = this.SynchronizedModeManager != null && this.SynchronizedModeManager.AddStopRequiredEvent(stopRequiredEvent);
 			return result;
 		}
 
@@ -101,7 +104,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Connect
 		/// </summary>
 		private bool UnregisterFromSynchronizedModeManager()
 		{
-			bool result = this.SynchronizedModeManager.RemoveStopRequiredEvent(stopRequiredEvent);
+			bool result = this.SynchronizedModeManager != null && this.SynchronizedModeManager.RemoveStopRequiredEvent(stopRequiredEvent);
 			return result;
 		}
 

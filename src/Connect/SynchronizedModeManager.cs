@@ -70,9 +70,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Connect
         private Boolean isManaging = false;
 
         /// <summary>
-        /// This same list is shared with the detector data. Detector threads copy it when they
-        /// start, so changing it after that has no effect until UpdateSynchronizationEndDetection
-        /// starts a new thread.
+        /// This same list is shared with the detector data. Detector threads copy it under its
+        /// lock when they start, so changing it after that has no effect until
+        /// UpdateSynchronizationEndDetection starts a new thread.
         /// </summary>
         private List<WaitHandle> stopHandles = new List<WaitHandle>();
 
@@ -123,10 +123,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Connect
                     // On efface notamment les états liés à "StopSynchronizedModeRequested"
                     endRequestState.Reset();
                     
-                    // Detection starts only through UpdateSynchronizationEndDetection. Handles
-                    // registered before this point are not watched until a handle is added or
-                    // removed.
+                    // Handles registered before this point are watched from now on.
                     isManaging = true;
+                    UpdateSynchronizationEndDetection();
 
                     if (SynchronizedModeDebugLogger.IsInfoEnabled)
                     {
@@ -230,8 +229,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Connect
 
         /// <summary>
         /// Returns true for any non-null handle, including one that is already registered. Only a
-        /// new handle restarts detection. The list is not locked, so this method is meant to be
-        /// called from a single thread.
+        /// new handle restarts detection. The list is locked only against the detector threads'
+        /// copy, so this method is meant to be called from a single thread.
         /// </summary>
         public Boolean AddStopRequiredEvent(WaitHandle stopHandle)
         {
@@ -243,7 +242,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Connect
 
                 if (present == false)
                 {
-                    stopHandles.Add(stopHandle);
+                    lock (stopHandles) { stopHandles.Add(stopHandle); }
 
                     if (SynchronizedModeDebugLogger.IsInfoEnabled)
                     {
@@ -284,7 +283,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Connect
 
                 if (present == true)
                 {
-                    stopHandles.Remove(stopHandle);
+                    lock (stopHandles) { stopHandles.Remove(stopHandle); }
 
                     if (SynchronizedModeDebugLogger.IsInfoEnabled)
                     {
@@ -325,6 +324,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Connect
                 if (stopHandles.Count > 0)
                 {
                     currentSynchronizationEndDetectorTmp = new Thread(new ParameterizedThreadStart(SynchronizedModeManager._SynchronizedModeEndDetection));
+                    currentSynchronizationEndDetectorTmp.IsBackground = true;
                     currentSynchronizationEndDetectorTmp.Start(synchronizedModeEndRequestDetectorData);
                 }
 
@@ -391,8 +391,12 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Connect
             SynchronizedModeEndRequestState endRequestState = synchronizedModeEndRequestDetectorData.EndRequestState;
             List<WaitHandle> stopHandles = synchronizedModeEndRequestDetectorData.StopHandles;
 
-            WaitHandle[] waitHandles = new WaitHandle[stopHandles.Count];
-            stopHandles.CopyTo(waitHandles);
+            WaitHandle[] waitHandles;
+            lock (stopHandles)
+            {
+                waitHandles = new WaitHandle[stopHandles.Count];
+                stopHandles.CopyTo(waitHandles);
+            }
 
             if (synchronizedModeDebugLoggerTmp.IsInfoEnabled)
             {
@@ -444,8 +448,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Connect
 
             public event SynchronizedModeEndRequestedDelegate EndRequested
             {
-                add { lock (this) { this.endRequested += value; } }
-                remove { lock (this) { this.endRequested -= value; } }
+                add { lock (lockObject) { this.endRequested += value; } }
+                remove { lock (lockObject) { this.endRequested -= value; } }
             }
 
             public Boolean EndIsRequested

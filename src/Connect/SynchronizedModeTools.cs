@@ -70,9 +70,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Connect
         {
             get
             {
-                // This goes through the lazy property, so it throws NullReferenceException if no
-                // synchronized mode manager can be found.
-                bool _SynchronizedModeEndRequested = this.SynchronizedModeManager.IsStopSynchronizedModeRequested;
+                // This goes through the lazy property; with no synchronized mode manager, no end
+                // is requested.
+                bool _SynchronizedModeEndRequested = this.SynchronizedModeManager != null && this.SynchronizedModeManager.IsStopSynchronizedModeRequested;
                 return _SynchronizedModeEndRequested;
             }
         }

@@ -148,6 +148,19 @@ namespace DeviceServices.Common.Tests
         }
 
         [Fact]
+        public void TheFirmwareCheckStopsWaitingForADisconnectThatNeverComes()
+        {
+            host.Drive.SetRegister(3050, 262);
+            host.Drive.SetRegister(3051, 262);
+            host.CommandPanel("State_IsConnected").ValueChanged += (sender, connected) => connected.ChangeFrom(this, true);
+            Thread check = new Thread(() => states.Execute(true)) { IsBackground = true };
+            check.Start();
+
+            Assert.True(check.Join(30000));
+            Assert.Contains("Disconnect", host.FunctionsManager.ExecutedFunctionIds);
+        }
+
+        [Fact]
         public void AFailedReadOrAnOlderVfdShowsNothing()
         {
             host.Drive.SetRegister(3050, 262);

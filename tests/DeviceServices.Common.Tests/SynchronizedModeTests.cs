@@ -51,6 +51,33 @@ namespace DeviceServices.Common.Tests
         }
 
         [Fact]
+        public void ALoopServiceStillRunningAtARestartIsWatchedAgain()
+        {
+            DriveHost host = new DriveHost();
+            host.StartSynchronizedMode();
+            DrivePollingService polling = new DrivePollingService(host.DriveDevice, host.ServiceTools);
+            polling.Start();
+            Assert.True(WaitFor(() => polling.LastStatusWord != null));
+            Assert.True(host.EndSynchronizedMode());
+            Assert.True(host.StartSynchronizedMode());
+
+            polling.Stop();
+            Assert.True(WaitFor(() => SynchronizedModeManager._GetSynchronizedModeManager(host.Kernel).IsStopSynchronizedModeRequested));
+            host.EndSynchronizedMode();
+        }
+
+        [Fact]
+        public void WithoutAManagerNoEndIsRequested()
+        {
+            DriveHost host = new DriveHost();
+            DriveStatesSynchronizationService states = new DriveStatesSynchronizationService(host);
+            Assert.True(states.InitializeSynchronization());
+            host.RunMotor(120);
+            Assert.Equal(new object[] { true }, states.Execute(true));
+            Assert.Equal(120, host.EnvironmentParametersManager.GetAttribute("MDL#Environment|CFG#States|CFG#DeviceStates|PRM#Velocity|ATB#value").AsObject());
+        }
+
+        [Fact]
         public void ACommunicationLossStopsTheLoopAndTheModeStaysManagedUntilEnded()
         {
             DriveHost host = new DriveHost();

@@ -19,6 +19,11 @@ namespace DeviceServices.Common.Tests
             return host.DriveParametersManager.GetAttribute("MDL#DeviceParameters|CFG#RAM|PRM#" + parameterId + "|ATB#Value");
         }
 
+        private IAttribute ConnexionStatus()
+        {
+            return host.EnvironmentParametersManager.GetAttribute("MDL#Environment|CFG#States|CFG#ApplicativeStates|PRM#ConnexionStatus|ATB#value");
+        }
+
         private object[] Run(string serviceId)
         {
             return host.DriveDevice.ExecuteSynchronousDeviceService(serviceId);
@@ -40,7 +45,7 @@ namespace DeviceServices.Common.Tests
             Assert.Equal((ushort)600, Value("HSP").AsObject());
             Assert.Equal((ushort)8, Value("OB1P2").AsObject());
             Assert.EndsWith("percent=\"100\" />", progress.Last());
-            Assert.Equal(0u, host.EnvironmentParametersManager.GetAttribute("MDL#Environment|CFG#States|CFG#ApplicativeStates|PRM#ConnexionStatus|ATB#value").AsObject());
+            Assert.Equal(0u, ConnexionStatus().AsObject());
 
             Value("DEC").ChangeFrom(this, (ushort)77);
             Value("CHCF").ChangeFromString(this, "IO");
@@ -95,6 +100,11 @@ namespace DeviceServices.Common.Tests
         [Fact]
         public void FailsForAMissingFileOrAnUnreachableDrive()
         {
+            host.Drive.RemoveRegister(14005);
+            Assert.Equal(new object[] { false }, Run("Upload"));
+            Assert.Equal(new object[] { false }, Run("UploadInBasicMode"));
+            host.Drive.SetRegister(14005, 0);
+
             host.Drive.RemoveFile("CONTROL");
             Assert.Equal(new object[] { false }, Run("Upload"));
             Assert.Equal(new object[] { false }, Run("UploadInBasicMode"));
@@ -103,6 +113,9 @@ namespace DeviceServices.Common.Tests
             host.Drive.IsReachable = false;
             Assert.Equal(new object[] { false }, Run("Upload"));
             Assert.Contains(host.Kernel.NotifiedErrors, error => error.Value == StatesSynchronizationTests.ResourceText("UPLOAD_FAILED"));
+            Assert.Equal(0u, ConnexionStatus().AsObject());
+            Assert.Equal(new object[] { false }, Run("UploadInBasicMode"));
+            Assert.Equal(0u, ConnexionStatus().AsObject());
         }
 
         [Fact]
