@@ -210,9 +210,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
                     }
                 catch (Exception)
                     {
-                    // The message is built but never logged, so a failed read is silent apart from
-                    // the No result.
                     string errorMsg = string.Format(CultureInfo.InvariantCulture, _ErrorMsgCanNotGetParameterValue, typeof(ConfigurationTools).FullName, _FunctionNameGetActiveConfiguration, _CnfsParameterId);
+                    LogManager.GetLogger(_DtmDriveConfigurationDebugLoggerId).Error(errorMsg);
                     }
                 cnfs = _GetActiveConfiguration(cnfsValue);
                 }
@@ -319,9 +318,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
         /// <returns>The active drive configuration.</returns>
         public static ConfigurationId _GetDriveActiveConfiguration(ServiceTools serviceTools, IParametersManagerPort parametersManager, bool waitForValidConfiguration, int waitForValidConfigurationMaximumTime)
             {
-            // Set to 1 only when this method takes the lock itself, so the finally block never
-            // releases a lock held by another caller. It is never reset, so after one lock on an
-            // earlier pass, a lock held by someone else is also released on later passes.
+            // Set to 1 only when this method takes the lock itself, and reset after each pass, so
+            // the finally block never releases a lock held by another caller.
             int deviceLockedByTool = 0;
 
             ConfigurationId cnf = ConfigurationId.No;
@@ -381,6 +379,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
                                             // Unlock device with correct lock state.
                                             serviceTools.UnlockDevice();
                                             }
+                                        deviceLockedByTool = 0;
                                         }
 
                                     // Compute elapsed time since beginning, do not count tick count counter loop time.
@@ -661,8 +660,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
                     }
                 catch (Exception)
                     {
-                    // As in the CNFS read, these messages are built but not logged.
                     string errorMsg = string.Format(CultureInfo.InvariantCulture, _ErrorMsgCanNotGetParameterValue, typeof(ConfigurationTools).FullName, _FunctionNameGetConfigurationMode, _Cnf1ParameterId);
+                    LogManager.GetLogger(_DtmDriveConfigurationDebugLoggerId).Error(errorMsg);
                     }
                 ushort cnf2Value = 0;
                 try
@@ -673,6 +672,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
                 catch (Exception)
                     {
                     string errorMsg = string.Format(CultureInfo.InvariantCulture, _ErrorMsgCanNotGetParameterValue, typeof(ConfigurationTools).FullName, _FunctionNameGetConfigurationMode, _Cnf2ParameterId);
+                    LogManager.GetLogger(_DtmDriveConfigurationDebugLoggerId).Error(errorMsg);
                     }
                 ushort chmValue = 0;
                 try
@@ -683,6 +683,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
                 catch (Exception)
                     {
                     string errorMsg = string.Format(CultureInfo.InvariantCulture, _ErrorMsgCanNotGetParameterValue, typeof(ConfigurationTools).FullName, _FunctionNameGetConfigurationMode, _ChmParameterId);
+                    LogManager.GetLogger(_DtmDriveConfigurationDebugLoggerId).Error(errorMsg);
                     }
 
                 driveConfigurationMode = _GetConfigurationMode(cnf1Value, cnf2Value, chmValue);

@@ -57,20 +57,22 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
         // ==============================================================
         public void NotifyAttributeEditingStart(IAttribute editedAttribute)
         {
-            // The field is read twice, once for the null test and once for the call. If another
-            // thread removes the last handler in between, the call can hit a null delegate.
-            if (attributeEditingStartHandler != null)
+            // The field is read once, so another thread removing the last handler meanwhile
+            // cannot leave a null delegate to call.
+            AttributeEditingStartDelegate handler = attributeEditingStartHandler;
+            if (handler != null)
             {
                 // Listeners run in turn on the caller's thread. If one throws, the listeners after
                 // it are not called.
-                attributeEditingStartHandler(editedAttribute);
+                handler(editedAttribute);
             }
         }
         public void NotifyAttributeEditingEnd(IAttribute editedAttribute)
         {
-            if (attributeEditingEndHandler != null)
+            AttributeEditingEndDelegate handler = attributeEditingEndHandler;
+            if (handler != null)
             {
-                attributeEditingEndHandler(editedAttribute);
+                handler(editedAttribute);
             }
         }
 

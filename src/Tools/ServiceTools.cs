@@ -173,7 +173,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
         {
             get
             {
-                var p = (IPs2ParametersManagerPort)this.parametersManager;
+                var p = this.parametersManager as IPs2ParametersManagerPort;
 
                 return this.parametersManager;
             }
@@ -677,13 +677,13 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
                         {
                             parameterValues = new Dictionary<string, object>();
 
-                            // This relies on every parameter having a value. A parameter that read
-                            // null, or a device that was not locked, makes the indexer throw
-                            // KeyNotFoundException.
+                            // A parameter that read null, or every parameter when the device was
+                            // not locked, is left out of valuedParameters and gets null here.
                             for ( int i = 0; i < nbParameters; i++)
                             {
                                 IParameter parameter = parameters[i];
-                                object value = valuedParameters[parameter];
+                                object value;
+                                valuedParameters.TryGetValue(parameter, out value);
                                 
                                 string parameterId = parameterIds[i];
 

@@ -3118,9 +3118,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
                         targetDataRetriever.StateDescriptionParameter = descriptionParameter;
                     }
 
-                    // Success by default; any failing attribute below sets it to false, but a
-                    // later success can overwrite that, so only the last matching attribute's
-                    // result is kept.
+                    // Success by default; any failing attribute below sets it to false, and a
+                    // later success keeps that failure.
                     isSuccessful = true;
 
                     IDictionary<string, IExtendedAttribute> theAttributes = descriptionParameter.GetAttributes();
@@ -3143,7 +3142,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
                                         IParameter  sourceParameter = stateSetterRetrievedData.DataValue as IParameter;
                                         if (sourceParameter != null)
                                         {
-                                            isSuccessful = stateSetter.AddSourceParameter(stateSetterRetrievedData.DataId, sourceParameter);
+                                            isSuccessful &= stateSetter.AddSourceParameter(stateSetterRetrievedData.DataId, sourceParameter);
                                         }
                                         else
                                         {
@@ -3170,7 +3169,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
                                         {
                                             if (stateSetterRetrievedData.DataValue != null)
                                             {
-                                                isSuccessful = stateSetter.AddConstant(stateSetterRetrievedData.DataId, stateSetterRetrievedData.DataValue);
+                                                isSuccessful &= stateSetter.AddConstant(stateSetterRetrievedData.DataId, stateSetterRetrievedData.DataValue);
                                             }
                                             else
                                             {

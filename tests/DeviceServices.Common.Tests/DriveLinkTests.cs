@@ -70,6 +70,7 @@ namespace DeviceServices.Common.Tests
             Assert.Equal(500, host.Drive.GetRegister(3104));
             Assert.True(session.Disconnect());
             Assert.False(tools.IsConnected);
+            Assert.Null(tools.ReadFunctions(new List<string> { "ACC" }, Ram)["ACC"]);
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using ATV71Dtm.Drive.DeviceServices.Common.FaultsSynchronization;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools;
 using DriveStandIn;
 using ParametersManager.Valorizations.Attributes;
+using ParametersManager.Valorizations.Parameters;
 using Xunit;
 
 namespace DeviceServices.Common.Tests
@@ -55,6 +56,16 @@ namespace DeviceServices.Common.Tests
             Assert.False(faults.UpdateStates());
             Assert.Equal((ushort)2, Attribute("CFG#Faults|PRM#OLF|ATB#Status").AsObject());
             faults.EndComputing();
+        }
+
+        [Fact]
+        public void AFaultWithAnUnknownSourceIsNotFilled()
+        {
+            Assert.True(Attribute("CFG#Faults|PRM#OHF|ATB#SourcePath").ChangeFromString(null, "NOPE"));
+            IParameter ohf = host.DriveParametersManager.GetElement("MDL#DeviceParameters|CFG#Faults|PRM#OHF") as IParameter;
+
+            Assert.False(StateComputationManager._FillDatas(new CurrentFaultsSynchronizationServiceATV71.StateDescriptorFaultAndUnsignedShortValueDefault("OHF"), ohf,
+                new CurrentFaultsSynchronizationServiceATV71.StateSetterFaultSourceParameterRetriever(host.Kernel), new CurrentFaultsSynchronizationServiceATV71.StateSetterFaultBitNumberRetriever(), null));
         }
 
         [Fact]

@@ -1,6 +1,11 @@
 using System;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager;
 using DriveStandIn;
+using log4net;
+using log4net.Appender;
+using log4net.Config;
+using log4net.Core;
+using log4net.Repository.Hierarchy;
 using ParametersManager.Descriptors.DataTypes;
 using ParametersManager.Valorizations.Attributes;
 using ParametersManager.Valorizations.Parameters;
@@ -26,6 +31,12 @@ namespace DeviceServices.Common.Tests
             Assert.Equal("ACC", ParametersManagerTools._GetParameterMnemo(acc));
             Assert.Equal(3, ParametersManagerTools._GetParameterFunction(acc));
             Assert.Equal(1, ParametersManagerTools._GetParameterFunctionIndex(acc));
+
+            BasicConfigurator.Configure(new MemoryAppender());
+            ((Hierarchy)LogManager.GetRepository()).Root.Level = Level.Off;
+            ((Logger)LogManager.GetLogger(ParametersManagerTools._DtmDriveParametersManagerDebugLoggerId).Logger).Level = Level.Warn;
+            Assert.Equal(0, ParametersManagerTools._GetParameterFunction(null));
+            Assert.Equal(0, ParametersManagerTools._GetParameterFunctionIndex(null));
         }
 
         [Fact]
@@ -89,7 +100,7 @@ namespace DeviceServices.Common.Tests
             Assert.Equal(-70000, ParametersManagerTools._GetAttributeIntValue(opr));
             Assert.True(nsp.ChangeFromString(null, "70000"));
             Assert.Equal(70000u, ParametersManagerTools._GetAttributeUIntValue(nsp));
-            Assert.Equal(0u, ParametersManagerTools._GetAttributeUIntValue(acc));
+            Assert.Equal(45u, ParametersManagerTools._GetAttributeUIntValue(acc));
             Assert.False(ParametersManagerTools._SetAttributeUShortValue(null, 1));
         }
 

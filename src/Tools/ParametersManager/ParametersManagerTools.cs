@@ -248,13 +248,14 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager
                 }
                 catch (Exception exception)
                 {
-                    // As in the other readers, the error text is formatted but not logged, and the
-                    // default of 0 is returned after a failure.
-                    String.Format(CultureInfo.InvariantCulture, _ErrorMsgCanNotRetrieveTypedValueFromAttribute,
+                    // As in the other readers, the error is logged and the default of 0 is
+                    // returned after a failure.
+                    String error = String.Format(CultureInfo.InvariantCulture, _ErrorMsgCanNotRetrieveTypedValueFromAttribute,
                                                                 typeof(ParametersManagerTools).FullName,
                                                                 _FunctionNameGetAttributeUShortValue,
                                                                 typeof(UInt16).FullName,
                                                                 attribute.Path);
+                    LogManager.GetLogger(_DtmDriveParametersManagerDebugLoggerId).Error(error);
                 }
             }
             return result;
@@ -292,17 +293,18 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager
                 Object valueAsObject = attribute.AsObject();
                 try
                 {
-                    // Unboxing succeeds only when the boxed value is exactly Int16. Any other
-                    // boxed numeric type, or a null value, throws and the result stays 0.
-                    result = (Int16)valueAsObject;
+                    // Convert accepts any boxed numeric type whose value fits in Int16; a value
+                    // out of range throws and the result stays 0.
+                    result = Convert.ToInt16(valueAsObject, CultureInfo.InvariantCulture);
                 }
                 catch (Exception exception)
                 {
-                    String.Format(CultureInfo.InvariantCulture, _ErrorMsgCanNotRetrieveTypedValueFromAttribute,
+                    String error = String.Format(CultureInfo.InvariantCulture, _ErrorMsgCanNotRetrieveTypedValueFromAttribute,
                                                                 typeof(ParametersManagerTools).FullName,
                                                                 _FunctionNameGetAttributeShortValue,
                                                                 typeof(Int16).FullName,
                                                                 attribute.Path);
+                    LogManager.GetLogger(_DtmDriveParametersManagerDebugLoggerId).Error(error);
                 }
             }
             return result;
@@ -316,17 +318,18 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager
                 Object valueAsObject  = attribute.AsObject();
                 try
                 {
-                    // Unboxing requires a boxed UInt32 exactly. A boxed UInt16 or Int32 throws and
-                    // the result stays 0.
-                    result = (UInt32)valueAsObject;
+                    // Convert accepts a boxed UInt16 or Int32 as well when the value fits; a
+                    // negative value throws and the result stays 0.
+                    result = Convert.ToUInt32(valueAsObject, CultureInfo.InvariantCulture);
                 }
                 catch (Exception exception)
                 {
-                    String.Format(CultureInfo.InvariantCulture, _ErrorMsgCanNotRetrieveTypedValueFromAttribute,
+                    String error = String.Format(CultureInfo.InvariantCulture, _ErrorMsgCanNotRetrieveTypedValueFromAttribute,
                                                                 typeof(ParametersManagerTools).FullName,
                                                                 _FunctionNameGetAttributeUIntValue,
                                                                 typeof(UInt32).FullName,
                                                                 attribute.Path);
+                    LogManager.GetLogger(_DtmDriveParametersManagerDebugLoggerId).Error(error);
                 }
             }
             return result;
@@ -340,17 +343,18 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager
                 Object valueAsObject = attribute.AsObject();
                 try
                 {
-                    // Unboxing requires a boxed Int32 exactly. Any other type throws and the
-                    // result stays 0.
-                    result = (Int32)valueAsObject;
+                    // Convert accepts any boxed numeric type whose value fits in Int32; a value
+                    // out of range throws and the result stays 0.
+                    result = Convert.ToInt32(valueAsObject, CultureInfo.InvariantCulture);
                 }
                 catch (Exception exception)
                 {
-                    String.Format(CultureInfo.InvariantCulture, _ErrorMsgCanNotRetrieveTypedValueFromAttribute,
+                    String error = String.Format(CultureInfo.InvariantCulture, _ErrorMsgCanNotRetrieveTypedValueFromAttribute,
                                                                 typeof(ParametersManagerTools).FullName,
                                                                 _FunctionNameGetAttributeIntValue,
                                                                 typeof(Int32).FullName,
                                                                 attribute.Path);
+                    LogManager.GetLogger(_DtmDriveParametersManagerDebugLoggerId).Error(error);
                 }
             }
             return result;                    
@@ -704,13 +708,13 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager
                 ILog logger = LogManager.GetLogger(_DtmDriveParametersManagerDebugLoggerId);
                 if (logger.IsWarnEnabled)
                 {
-                    // The attribute is also null when the parameter itself is null, and
-                    // parameter.Path then throws if warnings are enabled.
+                    // The attribute is also null when the parameter itself is null, which
+                    // then gives no path.
                     String error = String.Format(CultureInfo.InvariantCulture, _WarningMsgCanNotGetParameterAttribute,
                                                                                 typeof(ParametersManagerTools).FullName,
                                                                                 _FunctionNameGetParameterFunction,
                                                                                 _FunctionAttributeId,
-                                                                                parameter.Path);
+                                                                                (parameter != null) ? parameter.Path : null);
                     logger.Warn(error);
                 }
             }
@@ -779,7 +783,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager
                                                                                 typeof(ParametersManagerTools).FullName,
                                                                                 _FunctionNameGetParameterFunctionIndex,
                                                                                 _FunctionIndexAttributeId,
-                                                                                parameter.Path);
+                                                                                (parameter != null) ? parameter.Path : null);
                     logger.Warn(error);
                 }
             }
