@@ -283,6 +283,13 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Connect
 
                 if (present == true)
                 {
+                    // A handle signalled before its removal requests the end, as the detector
+                    // aborted below would have done.
+                    if (IsManaging && stopHandle.WaitOne(0))
+                    {
+                        endRequestState.EndIsRequested = true;
+                    }
+
                     lock (stopHandles) { stopHandles.Remove(stopHandle); }
 
                     if (SynchronizedModeDebugLogger.IsInfoEnabled)

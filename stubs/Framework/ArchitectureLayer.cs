@@ -233,9 +233,6 @@ namespace ArchitectureLayer.Services
     /// </summary>
     public abstract class AsynchronousServiceLoop
     {
-        /// <summary>Time left to the other watchers of the stop event before the service winds down.</summary>
-        private const int _StopGracePeriod = 100;
-
         protected IKernel kernel;
         protected readonly ManualResetEvent stopRequiredEvent = new ManualResetEvent(false);
         private Thread loopThread;
@@ -281,10 +278,6 @@ namespace ArchitectureLayer.Services
                     while (!interrupted && RunOnce(arguments))
                     {
                         interrupted = stopRequiredEvent.WaitOne(LoopPeriod);
-                    }
-                    if (interrupted)
-                    {
-                        Thread.Sleep(_StopGracePeriod);
                     }
                     Result = AfterRun(interrupted, arguments);
                 }
