@@ -119,10 +119,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.ControlParametersServices
 			if (deviceParameterModel != null)
 			{
 				IConfiguration ethernetIpRamConfiguration = deviceParameterModel.GetConfiguration("RAM");
-				// Assumes that the RAM configuration, both parameters and their Value attributes
-				// exist, because no null check comes before these calls.
-				string O1CTParamValue = ethernetIpRamConfiguration.GetParameter("O1CT").GetAttribute(VALUE).AsString();
-				string O2CTParamValue = ethernetIpRamConfiguration.GetParameter("O2CT").GetAttribute(VALUE).AsString();
+				// A missing RAM configuration, parameter or Value attribute leaves that slot null.
+				string O1CTParamValue = ethernetIpRamConfiguration?.GetParameter("O1CT")?.GetAttribute(VALUE)?.AsString();
+				string O2CTParamValue = ethernetIpRamConfiguration?.GetParameter("O2CT")?.GetAttribute(VALUE)?.AsString();
 
                 if (O1CTParamValue == null && O2CTParamValue == null)
                 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Xml;
 using System.Globalization;
+using System.Security;
 using System.Text;
 using ArchitectureLayer.Services;
 using ArchitectureLayer.Architecture.Attributes;
@@ -605,12 +606,19 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.ControlParametersServices
 							}
 							if (grpName.Equals("EthernetParameters"))
 							{
-								// Reading Lock status of individual parameter
-								lockStatusForEthernetParameters.Add(id, lockStatus);
+								// Reading Lock status of individual parameter; as for the values,
+								// the first of a repeated id is kept.
+								if (!lockStatusForEthernetParameters.ContainsKey(id))
+								{
+									lockStatusForEthernetParameters.Add(id, lockStatus);
+								}
 							}
 							else if (grpName.Equals("ParameterList"))
 							{
-								lockStatusForUserParameters.Add(id, lockStatus);
+								if (!lockStatusForUserParameters.ContainsKey(id))
+								{
+									lockStatusForUserParameters.Add(id, lockStatus);
+								}
 				
 							}
 						}
@@ -623,6 +631,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.ControlParametersServices
 		{
 			bool VariablesInitialized = false;
 			userControlParameterList = string.Empty;
+			ethernetOptionBoardPresent = false;
 			ParametersManagerBrick devicePM = kernel.ElementsProvider.GetElement<ParametersManagerBrick>(kernel.DomainId + DeviceModuleElementId);
 
 			envPm = kernel.ElementsProvider.GetElement<ParametersManagerBrick>(kernel.DomainId + EnvironmentModuleElementId).parameterManagerPort;
@@ -649,10 +658,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.ControlParametersServices
 		
 			if (ramConfiguration != null)
 			{	
-				// O1CT and O2CT must both exist in RAM, or this line throws
-				// NullReferenceException.
-				string valueForO1ct = (ramConfiguration.GetParameter("O1CT").GetAttribute(VALUE_ATTRIBUTE) as IAttribute).AsString();
-				string valueForO2ct = (ramConfiguration.GetParameter("O2CT").GetAttribute(VALUE_ATTRIBUTE) as IAttribute).AsString();
+				// A missing O1CT or O2CT parameter or Value attribute leaves that slot null.
+				string valueForO1ct = (ramConfiguration.GetParameter("O1CT")?.GetAttribute(VALUE_ATTRIBUTE) as IAttribute)?.AsString();
+				string valueForO2ct = (ramConfiguration.GetParameter("O2CT")?.GetAttribute(VALUE_ATTRIBUTE) as IAttribute)?.AsString();
 				if (valueForO1ct == null && valueForO2ct == null)
 					return false;
 
@@ -811,17 +819,17 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.ControlParametersServices
 		private void UpdateEthernetControlParameters(Dictionary<string, string> ethernetParameters, Dictionary<string, string> LockStatusForEthernetParams)
 		{
 			// Mirrors the incoming group as XML so the applied values and locks can be written
-			// back to the environment model. Values are inserted without escaping.
+			// back to the environment model. Values are escaped for XML.
 			ethernetControlParameterList =  "<ParameterGroup  id='EthernetParameters'";
             ethernetControlParameterList = ethernetControlParameterList+ " lockedForChanges='"+ LockStatusForEthernetParams["EthernetParameters"]  +"'>"; 
-			ethernetControlParameterList =  ethernetControlParameterList+" <Parameter id='IPAddress' lockedForChanges='"+ LockStatusForEthernetParams["IPAddress"] + "' value='" + ethernetParameters["IPAddress"] + "'/>";
-			ethernetControlParameterList =  ethernetControlParameterList+" <Parameter id='GatewayAddress' lockedForChanges='" + LockStatusForEthernetParams["GatewayAddress"] + "' value='" + ethernetParameters["GatewayAddress"] + "'/>";
-			ethernetControlParameterList =  ethernetControlParameterList+" <Parameter id='Subnet' lockedForChanges='" + LockStatusForEthernetParams["Subnet"] + "' value='" + ethernetParameters["Subnet"] + "'/>";
-			ethernetControlParameterList =  ethernetControlParameterList+" <Parameter id='DHCPEnabled' lockedForChanges='" + LockStatusForEthernetParams["DHCPEnabled"] + "' value='" + ethernetParameters["DHCPEnabled"] + "'/>";
-			ethernetControlParameterList =  ethernetControlParameterList+" <Parameter id='DeviceName' lockedForChanges='" + LockStatusForEthernetParams["DeviceName"] + "' value='" + ethernetParameters["DeviceName"] + "'/>";
+			ethernetControlParameterList =  ethernetControlParameterList+" <Parameter id='IPAddress' lockedForChanges='"+ LockStatusForEthernetParams["IPAddress"] + "' value='" + SecurityElement.Escape(ethernetParameters["IPAddress"]) + "'/>";
+			ethernetControlParameterList =  ethernetControlParameterList+" <Parameter id='GatewayAddress' lockedForChanges='" + LockStatusForEthernetParams["GatewayAddress"] + "' value='" + SecurityElement.Escape(ethernetParameters["GatewayAddress"]) + "'/>";
+			ethernetControlParameterList =  ethernetControlParameterList+" <Parameter id='Subnet' lockedForChanges='" + LockStatusForEthernetParams["Subnet"] + "' value='" + SecurityElement.Escape(ethernetParameters["Subnet"]) + "'/>";
+			ethernetControlParameterList =  ethernetControlParameterList+" <Parameter id='DHCPEnabled' lockedForChanges='" + LockStatusForEthernetParams["DHCPEnabled"] + "' value='" + SecurityElement.Escape(ethernetParameters["DHCPEnabled"]) + "'/>";
+			ethernetControlParameterList =  ethernetControlParameterList+" <Parameter id='DeviceName' lockedForChanges='" + LockStatusForEthernetParams["DeviceName"] + "' value='" + SecurityElement.Escape(ethernetParameters["DeviceName"]) + "'/>";
 			if (ethernetParameters.ContainsKey("AddressMode"))
-			{	ethernetControlParameterList =  ethernetControlParameterList+" <Parameter id='AddressMode' lockedForChanges='" + LockStatusForEthernetParams["AddressMode"] + "' value='" + ethernetParameters["AddressMode"] + "'/>";
-				ethernetControlParameterList =  ethernetControlParameterList+" <Parameter id='EtherNetMode' lockedForChanges='" + LockStatusForEthernetParams["EtherNetMode"] + "' value='" + ethernetParameters["EtherNetMode"] + "'/>";
+			{	ethernetControlParameterList =  ethernetControlParameterList+" <Parameter id='AddressMode' lockedForChanges='" + LockStatusForEthernetParams["AddressMode"] + "' value='" + SecurityElement.Escape(ethernetParameters["AddressMode"]) + "'/>";
+				ethernetControlParameterList =  ethernetControlParameterList+" <Parameter id='EtherNetMode' lockedForChanges='" + LockStatusForEthernetParams["EtherNetMode"] + "' value='" + SecurityElement.Escape(ethernetParameters["EtherNetMode"]) + "'/>";
 			}
 			ethernetControlParameterList =  ethernetControlParameterList + "</ParameterGroup>";
 		}
@@ -905,7 +913,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.ControlParametersServices
 		{
 			string[] ipParts = ipAddress.Split('.');
 			int i = 0;
-			if (ramConfiguration == null)
+			// An address with fewer parts than codes, such as an empty one under DHCP, is not
+			// written.
+			if (ramConfiguration == null || ipParts.Length < codes.Count)
 				return;
 			foreach (string code in codes)
 			{

@@ -205,10 +205,13 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.FaultsSynchronization
                     }
                     else
                     {
-                        // This message is formatted but not sent, so a fill failure only shows as
-                        // a null result.
                         var errorMessage = string.Format(CultureInfo.InvariantCulture, _ErrorMsgErrorWhileFillingFaultStateDescriptor,
                             GetType().FullName, _FunctionNameCreateAndFillFaultDescriptor, faultDescriptionParameter.Id);
+                        // send an error message
+                        if (Kernel != null)
+                        {
+                            Kernel.ServicesManager.NotifyError(ErrorLevel.HardError, errorMessage);
+                        }
                     }
                 }
             }

@@ -1927,9 +1927,12 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.StatesSynchronization
 					try
 					{
 						valueOfSourceValue = untypedValues[_ComputeStateValueId];
-						// A failed cast leaves sourceValue at its default, so a value of the wrong
-						// type is tested as zero against the mask.
-						sourceValue = (ValueType)valueOfSourceValue;
+						// A null value or a failed cast leaves sourceValue at its default, so a
+						// missing value or one of the wrong type is tested as zero against the mask.
+						if (valueOfSourceValue != null)
+						{
+							sourceValue = (ValueType)valueOfSourceValue;
+						}
 					}
 					catch (InvalidCastException)
 					{

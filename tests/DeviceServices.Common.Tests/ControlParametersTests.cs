@@ -1,6 +1,8 @@
+using System.IO;
 using System.Linq;
 using System.Xml;
 using DriveStandIn;
+using ParametersManager.Architecture;
 using ParametersManager.Valorizations.Attributes;
 using Xunit;
 
@@ -71,6 +73,10 @@ namespace DeviceServices.Common.Tests
             Assert.Equal("ParameterDoesNotExists", Published("UserControlParameters", "NOPE").GetAttribute("lastError"));
             Assert.Equal("45", Published("UserControlParameters", "ACC").GetAttribute("value"));
             Assert.Equal("127.0.0.2", Published("EthernetControlParameters", "IPAddress").GetAttribute("value"));
+
+            Drive("O1CT|ATB#Value").ChangeFromString(this, "IO");
+            host.DriveDevice.ExecuteSynchronousDeviceService("SetCurrentControlParameters", ControlParameters.Replace("127.0.0.2", "10.0.0.2"));
+            Assert.Equal((ushort)127, Drive("IPC1|ATB#Value").AsObject());
         }
 
         [Fact]
@@ -86,6 +92,10 @@ namespace DeviceServices.Common.Tests
             Assert.True(Drive("IPM|ATB#readonly").AsBoolean());
             Assert.Equal("ETHIP", Drive("ETHM|ATB#Value").AsString());
             Assert.True(Drive("ETHM|ATB#readonly").AsBoolean());
+
+            host.DriveDevice.ExecuteSynchronousDeviceService("SetCurrentControlParameters", ControlParameters.Replace("127.0.0.2", "").Replace("value='false'", "value='true'"));
+            Assert.Equal("DHCP", Drive("IPM|ATB#Value").AsString());
+            Assert.Equal((ushort)127, Drive("IPC1|ATB#Value").AsObject());
         }
 
         [Fact]
@@ -114,6 +124,17 @@ namespace DeviceServices.Common.Tests
             Assert.Equal("", Environment("CFG#States|CFG#ApplicativeStates|ATB#ControlParameters").AsString());
             Assert.Equal((ushort)0, Drive("IPC1|ATB#Value").AsObject());
             Assert.Equal(new object[] { "" }, host.DriveDevice.ExecuteSynchronousDeviceService("GetCurrentControlParameters"));
+        }
+
+        [Fact]
+        public void ADriveModelWithoutO1ctFindsTheCardInO2ct()
+        {
+            ParametersManagerBrick model = new ParametersManagerBrick(DriveHost.DriveParametersManagerId);
+            model.Load(new StringReader("MDL#DeviceParameters|CFG#RAM|PRM#O2CT Value:Enum<UInt16>(NO=0,ETH=2)=2"));
+            host.Kernel.RegisterElement(model.Id, model);
+
+            Assert.Equal(new object[] { true }, host.DriveDevice.ExecuteSynchronousDeviceService("SetCurrentControlParameters", ControlParameters));
+            Assert.Contains("Axis-12", (string)host.DriveDevice.ExecuteSynchronousDeviceService("GetCurrentControlParameters")[0]);
         }
     }
 }

@@ -59,6 +59,27 @@ namespace DeviceServices.Common.Tests
             states.EndExecute();
         }
 
+        private class WithAStateOfNoSource : DriveStatesSynchronizationService
+        {
+            public WithAStateOfNoSource(DriveHost host) : base(host)
+            {
+            }
+
+            protected override bool SetStateDescriptors()
+            {
+                return base.SetStateDescriptors() && AddStateDescriptor(new StateDescriptorUIn16And("CurrentInjection", "", GetStateAttributeDefaultFullPath("CurrentInjection"), 1, 0, true, Kernel));
+            }
+        }
+
+        [Fact]
+        public void AnAndStateWithNoSourceIsComputedFromZero()
+        {
+            WithAStateOfNoSource withNoSource = new WithAStateOfNoSource(host);
+            Assert.True(withNoSource.InitializeSynchronization());
+            Assert.Equal(new object[] { true }, withNoSource.Execute(true));
+            Assert.Equal(true, State("CurrentInjection"));
+        }
+
         [Fact]
         public void OpensNoConnectionDuringACommunicationLoss()
         {
