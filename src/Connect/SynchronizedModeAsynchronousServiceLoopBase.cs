@@ -94,7 +94,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Connect
 		{
 			// Fails if no synchronized-mode manager can be found, because this property can
 			// return null.
-			bool result = this.SynchronizedModeManager != null && this.SynchronizedModeManager.AddStopRequiredEvent(stopRequiredEvent);
+			SynchronizedModeManager synchronizedModeManager = this.SynchronizedModeManager;
+			bool result = synchronizedModeManager != null && synchronizedModeManager.AddStopRequiredEvent(stopRequiredEvent);
 			return result;
 		}
 
@@ -104,7 +105,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Connect
 		/// </summary>
 		private bool UnregisterFromSynchronizedModeManager()
 		{
-			bool result = this.SynchronizedModeManager != null && this.SynchronizedModeManager.RemoveStopRequiredEvent(stopRequiredEvent);
+			SynchronizedModeManager synchronizedModeManager = this.SynchronizedModeManager;
+			bool result = synchronizedModeManager != null && synchronizedModeManager.RemoveStopRequiredEvent(stopRequiredEvent);
 			return result;
 		}
 

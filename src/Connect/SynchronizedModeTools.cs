@@ -72,7 +72,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Connect
             {
                 // This goes through the lazy property; with no synchronized mode manager, no end
                 // is requested.
-                bool _SynchronizedModeEndRequested = this.SynchronizedModeManager != null && this.SynchronizedModeManager.IsStopSynchronizedModeRequested;
+                SynchronizedModeManager synchronizedModeManager = this.SynchronizedModeManager;
+                bool _SynchronizedModeEndRequested = synchronizedModeManager != null && synchronizedModeManager.IsStopSynchronizedModeRequested;
                 return _SynchronizedModeEndRequested;
             }
         }
