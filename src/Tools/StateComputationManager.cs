@@ -681,11 +681,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
                 /// <returns>The value.</returns>
                 protected virtual string GetDataPath(IAttribute attribute, Dictionary<string, object> componentDatas)
                 {
-                    string theDataPath = string.Format(CultureInfo.InvariantCulture,
-                                                      PathFormat,
-                                                      attribute.AsString());
-
-                    return theDataPath;
+                    return string.Format(CultureInfo.InvariantCulture,
+                                         PathFormat,
+                                         attribute.AsString());
                 }
 
                 /// <summary>
@@ -911,8 +909,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
                                     {
                                         IComponentDescriptor componentDescriptor = componentDescriptors[i];
 
-                                        bool isValid = componentDescriptor.IsComponent(theComponents[i]);
-                                        if (isValid)
+                                        if (componentDescriptor.IsComponent(theComponents[i]))
                                         {
                                             object  componentData = componentDescriptor.GetComponentData(theComponents[i]);
                                             componentDatas.Add(componentDescriptor.Id, componentData);
@@ -2099,8 +2096,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
             {
                 // Convert.ToUInt64 throws OverflowException for negative signed values; the
                 // unsigned subclasses never hit this.
-                ulong   normalizedValue = Convert.ToUInt64(value, CultureInfo.InvariantCulture);
-                return normalizedValue;
+                return Convert.ToUInt64(value, CultureInfo.InvariantCulture);
             }
 
             /// <summary>
@@ -2258,8 +2254,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
             {
                 // Unchecked narrowing: only the low 8 bits are kept, so this never throws
                 // OverflowException.
-                byte typedValue = (byte) normalizedValue;
-                return typedValue;
+                return (byte) normalizedValue;
             }
         }
 
@@ -2315,8 +2310,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
             protected override ushort TypeValue(ulong normalizedValue)
             {
                 // Unchecked narrowing: only the low 16 bits are kept.
-                ushort typedValue = (ushort) normalizedValue;
-                return typedValue;
+                return (ushort) normalizedValue;
             }
         }
 
@@ -2372,8 +2366,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
             protected override uint TypeValue(ulong normalizedValue)
             {
                 // Unchecked narrowing: only the low 32 bits are kept.
-                uint typedValue = (uint) normalizedValue;
-                return typedValue;
+                return (uint) normalizedValue;
             }
         }
 
@@ -3023,8 +3016,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
                             IEqualityComparer<IParameter>  parameterEqualityComparer = sourceValues.Comparer;
                             foreach (IParameter sourceValue in sourceValues.Keys)
                             {
-                                bool   areEquals = parameterEqualityComparer.Equals(sourceValue, sourceParameter);
-                                if (areEquals)
+                                if (parameterEqualityComparer.Equals(sourceValue, sourceParameter))
                                 {
                                     aStateDescriptor.LinkSource(aSourceParameter.Key, sourceValue);
                                     break;
