@@ -3014,11 +3014,11 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
                             // Link to the stored key instance rather than the new one, so later
                             // lookups use the parameter whose value is refreshed each cycle.
                             IEqualityComparer<IParameter>  parameterEqualityComparer = sourceValues.Comparer;
-                            foreach (IParameter sourceValue in sourceValues.Keys)
+                            foreach (IParameter storedSourceParameter in sourceValues.Keys)
                             {
-                                if (parameterEqualityComparer.Equals(sourceValue, sourceParameter))
+                                if (parameterEqualityComparer.Equals(storedSourceParameter, sourceParameter))
                                 {
-                                    aStateDescriptor.LinkSource(aSourceParameter.Key, sourceValue);
+                                    aStateDescriptor.LinkSource(aSourceParameter.Key, storedSourceParameter);
                                     break;
                                 }
                             }
