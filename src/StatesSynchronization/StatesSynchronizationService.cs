@@ -1007,8 +1007,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.StatesSynchronization
 		/// <returns>the attribute full path.</returns>
 		protected string GetStateAttributeDefaultFullPath(string parameterId)
 		{
-			string path = _GetStateAttributeDefaultFullPath(stateParametersManagerId, parameterId);
-			return path;
+			return _GetStateAttributeDefaultFullPath(stateParametersManagerId, parameterId);
 		}
 
 		#endregion
