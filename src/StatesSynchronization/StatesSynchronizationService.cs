@@ -474,7 +474,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.StatesSynchronization
 						// true and a limit of 1000; its result decides which configuration the
 						// service tools host for the reads below.
 						ConfigurationTools.ConfigurationId activeConfiguration = ConfigurationTools._GetDriveActiveConfiguration(ServiceTools, 
-                            ownerDeviceBrick.ParametersManager, true, 1000);
+                            ownerDeviceBrick.ParametersManager, true, ConfigurationTools._WaitForValidConfigurationDefaultTime);
 						if (activeConfiguration != ConfigurationTools.ConfigurationId.No)
 						{
 							// Set the configuration on the service tools.
