@@ -173,8 +173,6 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
         {
             get
             {
-                var p = this.parametersManager as IPs2ParametersManagerPort;
-
                 return this.parametersManager;
             }
 
