@@ -507,9 +507,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
 
         protected static CommunicationStateData _CreatePersistentGlobalCommunicationData()
         {
-            CommunicationStateData globalCommunicationData = new CommunicationStateData();
-
-            return globalCommunicationData;
+            return new CommunicationStateData();
         }
 
         private String globalCommunicationDataId = "GlobalCommunicationData";
