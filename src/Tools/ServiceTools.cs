@@ -2202,7 +2202,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
                 // Every configuration reserves a block of 1300 units for the drive's own groups,
                 // ahead of the sub-device parameter counts. With nbConf = 2 the total starts at
                 // 2600 and each sub-device then adds its parameter count.
-                uint totalProgression = nbConf*1300;
+                uint totalProgression = nbConf*_NbParamDriveApprox;
                 if (this.device.SlotId == _DriveDeviceName)
                 {
                     ctrlDevice = this.device;
