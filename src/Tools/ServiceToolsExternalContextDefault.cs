@@ -10,7 +10,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
     /// </summary>
     public class ServiceToolsExternalContextDefault : ServiceTools.IExternalContext
     {
-        private const string _FunctionNameGetOneFamilySynchronizedModeExternalContext = "ServiceToolsExternalContextDefault";
+        private const string _FunctionNameServiceToolsExternalContextDefault = "ServiceToolsExternalContextDefault";
         private const string _ParameterNameKernel = "kernel";
         private const string _ErrorMsgParameterCanNotBeNull = "{0}-{1} : parameter \"{2}\" can not be null.";
 
