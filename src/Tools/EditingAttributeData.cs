@@ -88,14 +88,14 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
 
             if (editingAttributeData == null)
             {
-                ILog cfgCreationLogger = LogManager.GetLogger(_DtmDriveCommonToolsDebugLoggerId);
-                if ((cfgCreationLogger != null) &&
-                    (cfgCreationLogger.IsErrorEnabled))
+                ILog debugLogger = LogManager.GetLogger(_DtmDriveCommonToolsDebugLoggerId);
+                if ((debugLogger != null) &&
+                    (debugLogger.IsErrorEnabled))
                 {
                     String strMessage = String.Format(CultureInfo.InvariantCulture,
                         _ErrorMsgCanNotGetEditingAttributeData,
                         typeof(EditingAttributeData).FullName, _FunctionNameGetEditingAttributeData);
-                    cfgCreationLogger.Error(strMessage);
+                    debugLogger.Error(strMessage);
                 }
             }
 
