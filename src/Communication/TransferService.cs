@@ -513,7 +513,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
 
             if (Ps2ParametersManager != null)
             {
-                result = Ps2ParametersManager.SetActiveConfiguration((Ps2ParametersManagerBrick.eConfId)configurationId);
+                result = Ps2ParametersManager.SetActiveConfiguration(configurationId);
                 if (result)
                 {
                     result = SwitchRemoteConf(ConfigurationTools._ConvertPmToDriveConfiguration(configurationId));
