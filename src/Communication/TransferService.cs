@@ -266,7 +266,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
             // ChangeStateTo writes to. A true result means the status read 1, and then Connect and
             // Disconnect leave the applicative state untouched.
             bool transferResult = RetreiveConnectionStatus();
-            bool isIt3rdPty = IsIt3rdPartyContainer();
+            IsIt3rdPartyContainer();
 
             // Progress inidicator initialization
             uint nbConfig = GetNbConf();
@@ -357,19 +357,15 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
                                     // it adds one per parameter to TotalProgress, and in optimized
                                     // mode it does nothing. The second pass (false) moves the
                                     // data. The counting pass must come first.
-                                    bool transfertIsOk = true;
-                                    transfertIsOk = LaunchTransfer(true);
-                                    returnResult &= transfertIsOk;
+                                    returnResult &= LaunchTransfer(true);
 
-                                    transfertIsOk = LaunchTransfer(false);
-                                    returnResult &= transfertIsOk;
+                                    returnResult &= LaunchTransfer(false);
 
                                 }
                             }
 
                             // Transfer pre disconnect operations
-                            bool beforeDisconnectTransfer = BeforeDisconnect();
-                            returnResult &= beforeDisconnectTransfer;
+                            returnResult &= BeforeDisconnect();
 
                             // Display dialog danger if transfer is interruped and drive is running
                             if (!returnResult && !serviceTools.CheckCommunicationLoss())
@@ -446,8 +442,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
         /// </summary>
         private DD.FM.Architecture.FunctionsManagerBrick InitializeFuncManager()
         {
-            DD.FM.Architecture.FunctionsManagerBrick myFMBrick = kernel.ElementsProvider.GetElement<DD.FM.Architecture.FunctionsManagerBrick>(string.Format(FUNCTION_MANAGER_BRICK_PATH, kernel.DomainId));
-            return myFMBrick;
+            return kernel.ElementsProvider.GetElement<DD.FM.Architecture.FunctionsManagerBrick>(string.Format(FUNCTION_MANAGER_BRICK_PATH, kernel.DomainId));
         }
         #endregion
 
@@ -543,8 +538,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
 
         protected ConfigurationTools.ConfigurationId GetRemoteActiveConf()
         {
-            ConfigurationTools.ConfigurationId driveConfigurationId = ConfigurationTools._GetDriveActiveConfiguration(ServiceTools, Ps2ParametersManager);
-            return driveConfigurationId;
+            return ConfigurationTools._GetDriveActiveConfiguration(ServiceTools, Ps2ParametersManager);
         }
 
         protected virtual IProtocolsManagerPort ProtocolsManager
@@ -816,8 +810,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
                             // Transfer only the minimum of data required for downgrade.
                             if (DowngradeMode)
                             {
-                                bool transferOk = LaunchDowngradedTransfer(transferGroup, computeTotalProgression);
-                                returnValue &= transferOk;
+                                returnValue &= LaunchDowngradedTransfer(transferGroup, computeTotalProgression);
 
                             }
                             else
@@ -879,8 +872,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
                 {
                     foreach (IGroup subGroup in transferGroup.GetSubgroups())
                     {
-                        bool transferResult = LaunchDowngradedTransfer(subGroup, computeTotalProgression);
-                        result &= transferResult;
+                        result &= LaunchDowngradedTransfer(subGroup, computeTotalProgression);
                         if (!result)
                         {
                             break;
@@ -909,8 +901,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
                         foreach (IGroup subGroup in transferGroup.GetSubgroups())
                         {
                             UmasFileDescriptor umasFileDescriptor = UmasFileDescriptor._CreateUmasFileDescriptor(subGroup);
-                            bool tempResult = AddUmasFile(umasFileDescriptor);
-                            result &= tempResult;
+                            result &= AddUmasFile(umasFileDescriptor);
                             if (!result)
                             {
                                 break;
@@ -958,8 +949,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
                                             // file transfer or a failed relock fails the transfer.
                                             LockDisableConsistency();
                                             result = TransferUmasFiles();
-                                            bool tempResult = UnLockDisableConsistency();
-                                            if (tempResult)
+                                            if (UnLockDisableConsistency())
                                             {
                                                 result = LockDevice() && result;
                                             }
@@ -997,8 +987,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
                             // step throws.
                             if (DeviceIsLocked)
                             {
-                                bool unlockResult = UnlockDevice();
-                                result &= unlockResult;
+                                result &= UnlockDevice();
                             }
                         }
                     }
@@ -1018,8 +1007,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
         public static ushort _GetParameterValue(IParameter param)
         {
             IAttribute att = param.GetAttribute("Value");
-            ushort value = (ushort)Convert.ToInt32(att.AsObject());
-            return value;
+            return (ushort)Convert.ToInt32(att.AsObject());
         }
 
         /// <summary>
