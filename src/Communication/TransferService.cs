@@ -265,7 +265,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
             // Must run before Connect, because it also caches the connection status attribute that
             // ChangeStateTo writes to. A true result means the status read 1, and then Connect and
             // Disconnect leave the applicative state untouched.
-            bool transferResult = RetreiveConnectionStatus();
+            bool connected = RetreiveConnectionStatus();
             IsIt3rdPartyContainer();
 
             // Progress inidicator initialization
@@ -303,7 +303,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
                     try
                     {
                         // Connection
-                        if (Connect(transferResult) == true)
+                        if (Connect(connected) == true)
                         {
                             returnResult = true;
 
@@ -405,7 +405,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
                         // Deconnection
                         if (IsConnected)
                         {
-                            bool disconnectResult = Disconnect(transferResult);
+                            bool disconnectResult = Disconnect(connected);
                             returnResult = (returnResult) ? disconnectResult : false;
                         }
 
@@ -588,14 +588,14 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
         /// </summary>
         protected virtual bool IsIt3rdPartyContainer()
         {
-            bool pbPs3Of3rdParty = false;
+            bool isPs3Fdt = false;
             String pmID = kernel.DomainId + "#SystemDeviceModule#SystemDeviceModule.CD.ExtraData.ParameterModel";
             String pathPs3Fdt = "MDL#Environment|CFG#States|CFG#ApplicativeStates|ATB#IsPS3Fdt";
             ParametersManager.Architecture.ParametersManagerBrick cdpm = kernel.ElementsProvider.GetElement<ParametersManager.Architecture.ParametersManagerBrick>(pmID);
             isPS3FdtAtt = (IAttribute)cdpm.GetElement(pathPs3Fdt);
-            pbPs3Of3rdParty = isPS3FdtAtt.AsBoolean();
+            isPs3Fdt = isPS3FdtAtt.AsBoolean();
            
-            return !pbPs3Of3rdParty;
+            return !isPs3Fdt;
         }
 
         /// <summary>
@@ -1127,17 +1127,17 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
                 if (Ps2ParametersManager != null)
                 {
                     // Transfer the DTM MECA to the option board
-                    IModel transferGroupLbelModel = Ps2ParametersManager.GetModel(_DriveParametersModelId);
-                    if (transferGroupLbelModel != null)
+                    IModel driveParametersModel = Ps2ParametersManager.GetModel(_DriveParametersModelId);
+                    if (driveParametersModel != null)
                     {
-                        IGroup transferGroupLbel = transferGroupLbelModel.GetGroup(OBTransferGroupId);
-                        if (transferGroupLbel != null)
+                        IGroup obTransferGroup = driveParametersModel.GetGroup(OBTransferGroupId);
+                        if (obTransferGroup != null)
                         {
                             // This cast assumes GetParameters returns a List<IParameter>. Any
                             // other IList throws InvalidCastException. CreateBlocksOfParameters
                             // then sorts this list in place.
-                            List<IParameter> transferGroupLbelList = (List<IParameter>)transferGroupLbel.GetParameters();
-                            List<List<IParameter>> blocksOfParameters = CreateBlocksOfParameters(transferGroupLbelList);
+                            List<IParameter> obParameters = (List<IParameter>)obTransferGroup.GetParameters();
+                            List<List<IParameter>> blocksOfParameters = CreateBlocksOfParameters(obParameters);
                             result = TransferListOfParameters(blocksOfParameters);
                         }
                     }
