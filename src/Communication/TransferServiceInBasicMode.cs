@@ -981,9 +981,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.Communication
                     if (!computeTotalProgression)
                     {
                         // Build the Umas Files
-                        foreach (IGroup subGroups in transferGroup.GetSubgroups())
+                        foreach (IGroup subGroup in transferGroup.GetSubgroups())
                         {
-                            ServiceTools.UmasFileDescriptor umasFileDescriptor = ServiceTools.UmasFileDescriptor._CreateUmasFileDescriptor(subGroups);
+                            ServiceTools.UmasFileDescriptor umasFileDescriptor = ServiceTools.UmasFileDescriptor._CreateUmasFileDescriptor(subGroup);
                             bool groupResult = AddUmasFile(umasFileDescriptor);
 
                             result = result && groupResult;
@@ -1143,7 +1143,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.Communication
 
             // Block size cap: 118 / 2 + 2 = 61 parameters, so a run of consecutive addresses
             // longer than 61 is split into several blocks.
-            int _paramsCount = _UmasFilePacketSize / 2 + 2;
+            int maxBlockSize = _UmasFilePacketSize / 2 + 2;
 
             // Sorting is required because blocks are built only from consecutive ascending
             // addresses; it reorders the caller's list in place.
@@ -1155,7 +1155,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.Communication
                 // si le bloc courant est incomplet et que le paramètre courant est dans le même bloc
                 // on ajoute le paramètre courant au bloc courant
                 // sinon, on crée un nouveau bloc
-                if (previousParam == null || (_GetMBAddress(currentParam) != (_GetMBAddress(previousParam) + 1)) || currentBlock.Count >= _paramsCount)
+                if (previousParam == null || (_GetMBAddress(currentParam) != (_GetMBAddress(previousParam) + 1)) || currentBlock.Count >= maxBlockSize)
                 {
                     currentBlock = new List<IParameter>();
                     retVal.Add(currentBlock);
@@ -1210,12 +1210,12 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.Communication
             bool result = true;
 
             IAttribute Option1CtNameAtt;
-            IAttribute OptionCt2NameAtt;
-            GetOptionBoardValue(out Option1CtNameAtt, out OptionCt2NameAtt);
+            IAttribute Option2CtNameAtt;
+            GetOptionBoardValue(out Option1CtNameAtt, out Option2CtNameAtt);
 
             // Option-board parameters are sent only when at least one option slot reports a name
             // other than "None".
-            if ((Option1CtNameAtt != null && Option1CtNameAtt.AsString() != "None") || (OptionCt2NameAtt != null && OptionCt2NameAtt.AsString() != "None"))
+            if ((Option1CtNameAtt != null && Option1CtNameAtt.AsString() != "None") || (Option2CtNameAtt != null && Option2CtNameAtt.AsString() != "None"))
             {
 
                 if (Ps2ParametersManager != null)
@@ -1340,7 +1340,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.Communication
         protected int CheckTransferRights(int operationId)
         {
             // first we manage the transfer rights
-            int errorLevelManaged = _TransferRightsOperationNotManaged;
+            int transferRights = _TransferRightsOperationNotManaged;
 
             if (device.SynchronousServiceExists(_CheckTransferRightsServiceId))
             {
@@ -1355,11 +1355,11 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.Communication
                     
                     if (transferRightsResult)
                     {
-                        errorLevelManaged = (int)checkTransferRightsResult[0];
+                        transferRights = (int)checkTransferRightsResult[0];
                     }
                 }
             }
-            return errorLevelManaged;
+            return transferRights;
         }
 
         protected virtual object[] _ProtectionUnlock(IDeviceBrick device)
