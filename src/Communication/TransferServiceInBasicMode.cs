@@ -526,9 +526,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.Communication
 
         private FunctionsManagerBrick InitializeFuncManager()
         {
-            FunctionsManagerBrick functionsManagerBrick = this.kernel.ElementsProvider.GetElement<FunctionsManagerBrick>(string.Format(FUNCTION_MANAGER_BRICK_PATH, kernel.DomainId));
-
-            return functionsManagerBrick;
+            return this.kernel.ElementsProvider.GetElement<FunctionsManagerBrick>(string.Format(FUNCTION_MANAGER_BRICK_PATH, kernel.DomainId));
         }
 
         private void ChangeStateTo(uint newState)
@@ -677,8 +675,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.Communication
 
         protected ConfigurationTools.ConfigurationId GetRemoteActiveConf()
         {
-            ConfigurationTools.ConfigurationId remoteActiveConf = ConfigurationTools._GetDriveActiveConfiguration(ServiceTools, ps2ParametersManager);
-            return remoteActiveConf;
+            return ConfigurationTools._GetDriveActiveConfiguration(ServiceTools, ps2ParametersManager);
         }
 
         protected virtual IProtocolsManagerPort ProtocolsManager
@@ -1036,8 +1033,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.Communication
                                             // or a failed relock fails the transfer.
                                             LockDisableConsistency();
                                             result = TransferUmasFiles();
-                                            bool unlockResult = UnLockDisableConsistency();
-                                            if (unlockResult)
+                                            if (UnLockDisableConsistency())
                                             {
                                                 result = LockDevice() && result;
                                             }
@@ -1100,9 +1096,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.Communication
 
             // The value is converted to int and then truncated to 16 bits; values outside the
             // ushort range wrap without an error.
-            ushort returnValue = (ushort)Convert.ToInt32(_paramAtt.AsObject());
-
-            return returnValue;
+            return (ushort)Convert.ToInt32(_paramAtt.AsObject());
         }
 
 
@@ -1351,9 +1345,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.Communication
                 // else leaves the result as "not managed" (-1).
                 if (checkTransferRightsResult != null && checkTransferRightsResult.Length >0)
                 {
-                    bool transferRightsResult = (checkTransferRightsResult[0] is int);
-                    
-                    if (transferRightsResult)
+                    if (checkTransferRightsResult[0] is int)
                     {
                         transferRights = (int)checkTransferRightsResult[0];
                     }
