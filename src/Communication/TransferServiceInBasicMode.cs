@@ -1343,11 +1343,11 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.Communication
 
                 // Only a non-empty result whose first element is a boxed int is trusted; anything
                 // else leaves the result as "not managed" (-1).
-                if (checkTransferRightsResult != null && checkTransferRightsResult.Length >0)
+                if (checkTransferRightsResult != null && checkTransferRightsResult.Length > _CheckTransferRightsResultResultIndex)
                 {
-                    if (checkTransferRightsResult[0] is int)
+                    if (checkTransferRightsResult[_CheckTransferRightsResultResultIndex] is int)
                     {
-                        transferRights = (int)checkTransferRightsResult[0];
+                        transferRights = (int)checkTransferRightsResult[_CheckTransferRightsResultResultIndex];
                     }
                 }
             }
