@@ -172,7 +172,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
                     // Values 0 to 3 map straight onto the enum: 0 gives No, 1 Conf0, 2 Conf1, 3
                     // Conf2. An integer cast to an enum never throws, so the catch below does not
                     // fire for these inputs.
-                    cnfs = (ConfigurationId)(int)cnfsValue;
+                    cnfs = (ConfigurationId)cnfsValue;
                     }
                 }
             catch (InvalidCastException)
@@ -545,9 +545,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
 
             if (configurationIsValid)
                 {
-                int configurationIdNumber = (int)configurationNumber;
                 // ConfigurationId is fully mapped on the drive and pm configuration number so we can cast directly
-                configurationId = (ConfigurationId)configurationIdNumber;
+                configurationId = (ConfigurationId)configurationNumber;
                 }
             else
                 {
@@ -592,7 +591,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
             else
                 {
                 // ConfigurationId is fully mapped on the drive and pm configuration number so we can cast directly
-                configurationNumber = (uint)(int)configurationId;
+                configurationNumber = (uint)configurationId;
                 }
 
             // If result not in dtm drive configuration range.
