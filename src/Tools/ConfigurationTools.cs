@@ -305,9 +305,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
             {
             // Reads once with no waiting for a valid configuration; the default wait time is
             // passed but unused while the wait flag is false.
-            ConfigurationId cnf = _GetDriveActiveConfiguration(serviceTools, parametersManager, false, _WaitForValidConfigurationDefaultTime);
-
-            return cnf;
+            return _GetDriveActiveConfiguration(serviceTools, parametersManager, false, _WaitForValidConfigurationDefaultTime);
             }
 
         /// <summary>
@@ -420,7 +418,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
                         finally
                             {
                             // Disconnect connection.
-                            bool closeStatus = connectionTool.Disconnect();
+                            connectionTool.Disconnect();
                             }
                         }
                     }
@@ -520,8 +518,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
             // subtracting the first adds one: a brick id with integer value 2 gives configuration
             // number 3. The result is not range checked, and a negative sum wraps when cast to
             // uint.
-            uint configurationNumber = (uint)((int)configurationId - _NumberToPmConfigurationOffset + _NumberToDriveConfigurationOffset);
-            return configurationNumber;
+            return (uint)((int)configurationId - _NumberToPmConfigurationOffset + _NumberToDriveConfigurationOffset);
             }
 
         /// <summary>
@@ -786,7 +783,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
                             }
                         finally
                             {
-                            bool closeStatus = connectionTool.Disconnect();
+                            connectionTool.Disconnect();
                             }
                         }
                     }
