@@ -330,7 +330,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.ControlParametersServices
 						IParameter param = CheckForParameterInSubDevices(keyValuePair.Key.ToUpperInvariant());
 						if (param != null)
 						{
-							IAttribute attribute = (param as IParameter).GetAttribute("Value");
+							IAttribute attribute = param.GetAttribute("Value");
 							{
 								iParam.ParameterCode = keyValuePair.Key;
 								if ((attribute is UInt16MixedAttribute) || (attribute is Int16MixedAttribute))
@@ -659,8 +659,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.ControlParametersServices
 			if (ramConfiguration != null)
 			{	
 				// A missing O1CT or O2CT parameter or Value attribute leaves that slot null.
-				string valueForO1ct = (ramConfiguration.GetParameter("O1CT")?.GetAttribute(VALUE_ATTRIBUTE) as IAttribute)?.AsString();
-				string valueForO2ct = (ramConfiguration.GetParameter("O2CT")?.GetAttribute(VALUE_ATTRIBUTE) as IAttribute)?.AsString();
+				string valueForO1ct = ramConfiguration.GetParameter("O1CT")?.GetAttribute(VALUE_ATTRIBUTE)?.AsString();
+				string valueForO2ct = ramConfiguration.GetParameter("O2CT")?.GetAttribute(VALUE_ATTRIBUTE)?.AsString();
 				if (valueForO1ct == null && valueForO2ct == null)
 					return false;
 
@@ -1141,7 +1141,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.ControlParametersServices
 				}
 				if (subDevParam != null)
 				{
-					return subDevParam as IParameter;
+					return subDevParam;
 				}
 				foreach (DeviceBrick subDevice in _deviceBrick.SubDevices.Values)
 				{
@@ -1150,7 +1150,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.ControlParametersServices
 							subDevParam = config.GetParameter(paramId);
 							if (subDevParam != null)
 							{
-								return subDevParam as IParameter;
+								return subDevParam;
 						}
 					}
 			    }
