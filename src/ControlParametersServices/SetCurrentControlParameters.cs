@@ -74,7 +74,6 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.ControlParametersServices
 		private IAttribute GetControlParametersAttribute()
 		{
 			string attributeId = "MDL#Environment|CFG#States|CFG#ApplicativeStates|ATB#ControlParameters";
-			string environmentModuleElementId = EnvironmentModuleElementId;
 			
 			IAttribute ControlParameterAttribute = null;
 				
@@ -82,7 +81,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.ControlParametersServices
 			// attribute is not found.
 			if (kernel != null && kernel.DomainId != null)
 			{
-				ParametersManagerBrick envPM = kernel.ElementsProvider.GetElement(kernel.DomainId + environmentModuleElementId) as ParametersManagerBrick;
+				ParametersManagerBrick envPM = kernel.ElementsProvider.GetElement(kernel.DomainId + EnvironmentModuleElementId) as ParametersManagerBrick;
 
 					if (envPM != null)
 					{
@@ -993,11 +992,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.ControlParametersServices
 			string parameterAndAttributeId = "PRM#PAN";
 			string valueAttributeId = "|ATB#Value";
 
-			string deviceModuleElementId = DeviceModuleElementId;
 			string domainId = string.Empty;
 			if (kernel != null)
 			{
-				domainId = new StringBuilder(kernel.DomainId).Append(deviceModuleElementId).ToString();
+				domainId = new StringBuilder(kernel.DomainId).Append(DeviceModuleElementId).ToString();
 			}
 
 			ParametersManagerBrick devicePm = null;
