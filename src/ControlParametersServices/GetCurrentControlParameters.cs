@@ -101,8 +101,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.ControlParametersServices
 			ParametersManagerBrick parameterModelBrick = kernel.ElementsProvider.GetElement<ParametersManagerBrick>(kernel.DomainId + "#DEV#Drive#DeviceModule.CD.ParameterModel");
 			if (parameterModelBrick != null)
 			{
-				IModel deviceParameterModel = parameterModelBrick.GetModel("DeviceParameters");
-				return deviceParameterModel;
+				return parameterModelBrick.GetModel("DeviceParameters");
 			}
 			return null;
 		}
@@ -155,7 +154,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.ControlParametersServices
 			List<string> dhcpGatewayParamCodes = null;
 			List<string> dhcpSubnetParamCodes = null;
 
-			string addressModeValue = null;
+			string addressModeParamCode = null;
 			string dhcpEnabledValue;
 			ipParamCodes = new List<string>() { "IPC1", "IPC2", "IPC3", "IPC4" };
 			gatewayParamCodes = new List<string>() { "IPG1", "IPG2", "IPG3", "IPG4" };
@@ -166,9 +165,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.ControlParametersServices
 			dhcpSubnetParamCodes = new List<string>() { "IPS1", "IPS2", "IPS3", "IPS4" };
 			// The address mode is read from the parameter coded IPM. The subnet codes use the same
 			// letters followed by a digit, such as IPM1.
-			addressModeValue = "IPM";
+			addressModeParamCode = "IPM";
 			string etheramodeParamCode = "ETHM";
-			string addressMode = this.ReadParmeterFromModel(addressModeValue);
+			string addressMode = this.ReadParmeterFromModel(addressModeParamCode);
 			// Only the exact displayed text DHCP switches to the DHCP groups. Any other value,
 			// including an empty one, selects the fixed groups.
 			if (addressMode == "DHCP")
