@@ -255,13 +255,11 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
 
         protected virtual CommunicationStateData CreateGlobalCommunicationData()
         {
-            CommunicationStateData globalCommunicationData;
             // The storage service returns the stored object for this id and creates it through the
             // creator when it is absent. Instances sharing the id therefore share one
             // CommunicationStateData, and a loss flagged by one protocol is seen by the others.
             // The cast throws if another type is stored under the id.
-            globalCommunicationData = (CommunicationStateData)GetDtmDataWithCreate(GlobalCommunicationDataId, new DataStorageTools.DataParameterLessCreatorDefault(_CreatePersistentGlobalCommunicationData));
-            return globalCommunicationData;
+            return (CommunicationStateData)GetDtmDataWithCreate(GlobalCommunicationDataId, new DataStorageTools.DataParameterLessCreatorDefault(_CreatePersistentGlobalCommunicationData));
         }
 
         /// <summary>
@@ -270,8 +268,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
         /// </summary>
         protected static CommunicationStateData _CreatePersistentGlobalCommunicationData()
         {
-            CommunicationStateData globalCommunicationData = new CommunicationStateData();
-            return globalCommunicationData;
+            return new CommunicationStateData();
         }
 
         /// <summary>
