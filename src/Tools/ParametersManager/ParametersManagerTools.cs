@@ -365,8 +365,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager
   
         public IElement GetExistingElement(String elementFullPath)
         {            
-            IElement result = _GetExistingElement(this.kernel, elementFullPath);
-            return result;
+            return _GetExistingElement(this.kernel, elementFullPath);
         }
 
         /// <summary>
@@ -521,8 +520,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager
         public IAttribute GetParameterDefaultValueAttribute(String parameterFullPath)
         {
             IParameter parameter = GetParameter(parameterFullPath);
-            IAttribute defaultValueAttribute = _GetParameterDefaultValueAttribute(parameter);
-            return defaultValueAttribute;
+            return _GetParameterDefaultValueAttribute(parameter);
         }
 
         /// <summary>
