@@ -189,9 +189,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.CompatibilityDialogBoxes
 
       private ParametersManager.Valorizations.Attributes.IAttribute GetParameterAttribute(string paramPath)
       {
-         ParametersManager.Valorizations.Attributes.IAttribute attr = null;
-         attr = m_ParametersManager.GetAttribute(paramPath);
-         return attr;
+         return m_ParametersManager.GetAttribute(paramPath);
       }
 
       public void LaunchCompatibilityCheck()
@@ -700,7 +698,6 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.CompatibilityDialogBoxes
          /// </summary>
          public Int32 ConvertToInt(Byte[] inTwoBytePassword)
          {
-            Int32 result = 0;
             Int32 leftbyteValue = inTwoBytePassword[0];
             Int32 rightbyteValue = inTwoBytePassword[1];
 
