@@ -472,8 +472,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.CompatibilityDialogBoxes
       /// </summary>
       private UInt16 GetParameterDefaultValue(IParameter parameter)
       {
-         object Attribute = parameter.GetAttribute(FACTORY_VALUE_ATTRIBUTE).AsObject();
-         return UInt16.Parse(Attribute.ToString());
+         object factoryValue = parameter.GetAttribute(FACTORY_VALUE_ATTRIBUTE).AsObject();
+         return UInt16.Parse(factoryValue.ToString());
       }
 
       /// <summary>
@@ -597,8 +597,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.CompatibilityDialogBoxes
          bool state = false;
          if (!string.IsNullOrEmpty(attributePath))
          {
-            ParametersManager.Valorizations.Attributes.IAttribute result = rootDevice.extraDataParametersManager.GetAttribute(attributePath);
-            state = result.AsBoolean();
+            ParametersManager.Valorizations.Attributes.IAttribute attribute = rootDevice.extraDataParametersManager.GetAttribute(attributePath);
+            state = attribute.AsBoolean();
          }
          return state;
       }
@@ -681,8 +681,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.CompatibilityDialogBoxes
             // An empty path never signals, so the waiting thread would block forever.
             if (!string.IsNullOrEmpty(path))
             {
-               ParametersManager.Valorizations.Attributes.IAttribute result = device.extraDataParametersManager.GetAttribute(path);
-               bool state = result.AsBoolean();
+               ParametersManager.Valorizations.Attributes.IAttribute attribute = device.extraDataParametersManager.GetAttribute(path);
+               bool state = attribute.AsBoolean();
                invokeCount++;
                if (state == valuerWaiting || invokeCount >= maxCount)
                {
