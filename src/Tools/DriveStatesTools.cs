@@ -412,7 +412,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
 									// The unboxing cast requires the read value to be a boxed
 									// ushort; any other boxed type throws InvalidCastException.
 									ushort isEepromAccessRunningAsUInt16 = (ushort)isEepromAccessRunningAsObject;
-									isEepromAccessRunning = (isEepromAccessRunningAsUInt16 & _EtiEepromAccessRunningFlag) != 0x0000;
+									isEepromAccessRunning = (isEepromAccessRunningAsUInt16 & _EtiEepromAccessRunningFlag) != _EtiNoEepromAccessRunningValue;
 								}
 
 								elapsedTick = Environment.TickCount - beginTick;
