@@ -223,8 +223,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Connect
             // This only reads the stored object and never creates it. The result is null when
             // nothing is stored under _SynchronizedModeManagerDataId for this kernel, or when the
             // stored object has another type.
-            SynchronizedModeManager synchronizedModeManager = DataStorageTools._GetDtmData(kernel, _SynchronizedModeManagerDataId) as SynchronizedModeManager;
-            return synchronizedModeManager;
+            return DataStorageTools._GetDtmData(kernel, _SynchronizedModeManagerDataId) as SynchronizedModeManager;
         }
 
         /// <summary>
