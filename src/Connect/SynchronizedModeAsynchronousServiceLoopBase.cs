@@ -95,8 +95,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Connect
 			// Fails if no synchronized-mode manager can be found, because this property can
 			// return null.
 			SynchronizedModeManager synchronizedModeManager = this.SynchronizedModeManager;
-			bool result = synchronizedModeManager != null && synchronizedModeManager.AddStopRequiredEvent(stopRequiredEvent);
-			return result;
+			return synchronizedModeManager != null && synchronizedModeManager.AddStopRequiredEvent(stopRequiredEvent);
 		}
 
 		/// <summary>
@@ -106,8 +105,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Connect
 		private bool UnregisterFromSynchronizedModeManager()
 		{
 			SynchronizedModeManager synchronizedModeManager = this.SynchronizedModeManager;
-			bool result = synchronizedModeManager != null && synchronizedModeManager.RemoveStopRequiredEvent(stopRequiredEvent);
-			return result;
+			return synchronizedModeManager != null && synchronizedModeManager.RemoveStopRequiredEvent(stopRequiredEvent);
 		}
 
 		/// <summary>
@@ -115,9 +113,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Connect
 		/// </summary>
 		public override bool BeforeRun(params object[] arguments)
 		{
-			bool result = false;
-			result = RegisterToSynchronizedModeManager();
-			return result;
+			return RegisterToSynchronizedModeManager();
 		}
 
 		/// <summary>
