@@ -73,8 +73,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Connect
                 // This goes through the lazy property; with no synchronized mode manager, no end
                 // is requested.
                 SynchronizedModeManager synchronizedModeManager = this.SynchronizedModeManager;
-                bool _SynchronizedModeEndRequested = synchronizedModeManager != null && synchronizedModeManager.IsStopSynchronizedModeRequested;
-                return _SynchronizedModeEndRequested;
+                return synchronizedModeManager != null && synchronizedModeManager.IsStopSynchronizedModeRequested;
             }
         }
 
