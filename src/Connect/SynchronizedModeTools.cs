@@ -135,11 +135,11 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Connect
                 string extraDataParametersRelativePath = string.Format(CultureInfo.InvariantCulture, _ExtraDataParametersManagerRelativePathFormat, kernel.DomainId);
 
                 // extra data parameters manager
-                ParametersManagerBrick extraDataParsPath = kernel.ElementsProvider.GetElement<ParametersManagerBrick>(extraDataParametersRelativePath);
-                if (extraDataParsPath != null)
+                ParametersManagerBrick extraDataParametersManager = kernel.ElementsProvider.GetElement<ParametersManagerBrick>(extraDataParametersRelativePath);
+                if (extraDataParametersManager != null)
                 {
                     // get synchronized state attribute
-                    ParametersManager.Valorizations.Attributes.IAttribute synchronizedState = extraDataParsPath.GetElement(_SynchronizedStateAttributePath) as ParametersManager.Valorizations.Attributes.IAttribute;
+                    ParametersManager.Valorizations.Attributes.IAttribute synchronizedState = extraDataParametersManager.GetElement(_SynchronizedStateAttributePath) as ParametersManager.Valorizations.Attributes.IAttribute;
                     if (synchronizedState != null)
                     {
                         // The attribute value is unboxed straight to uint, so the stored object
