@@ -68,9 +68,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.FaultsSynchronization
             {
                 RegisterComponentDescriptor(new IdComponentDescriptor(_DataId, _ComponentId));
                 StateComputationDataIdDescriptor = new StateComputationDataSingleIdDescriptor(_DataId);
-                var taemValueDescriptor = new StateComputationDataElementPathValueDescriptor(_DefaultPathType, kernel);
-                taemValueDescriptor.PathFormat = _PathFormat;
-                StateComputationDataValueDescriptor = taemValueDescriptor;
+                var computationValueDescriptor = new StateComputationDataElementPathValueDescriptor(_DefaultPathType, kernel);
+                computationValueDescriptor.PathFormat = _PathFormat;
+                StateComputationDataValueDescriptor = computationValueDescriptor;
             }
             #endregion
         }
