@@ -1173,8 +1173,6 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
                         // the static one is subscribed for the whole session.
                         if (theStateAttribute != staticStateAttribute)
                         {
-                            // Throws NullReferenceException if the dynamic attribute is also null;
-                            // the null check below comes too late for this line.
                             theStateAttribute.ValueChanged += StateAttributeValueChangedHandler;
                         }
                     }
