@@ -2759,7 +2759,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
         /// Starts at 1 so with UpdateStep 1 every UpdateStates call computes.
         /// </summary>
         private uint updateStepCount = _UpdateStepResetCount;
-        private uint updateStep = _UpdateStepResetCount;
+        private uint updateStep = _UpdateStepAlways;
         private bool canUpdate = true;
         private bool isFirstUpdate = true;
         private string stateManagerId = string.Empty;
