@@ -10,7 +10,6 @@ using ArchitectureLayer;
 
 using ATV71Dtm.Drive.DeviceServices.Common.Tools;
 using System.Collections;
-using System.Globalization;
 
 using ParametersManager.Valorizations;
 using ParametersManager.Valorizations.Attributes;
@@ -719,14 +718,14 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.Communication
             // otherwise it moves to 2 while connecting, then to 1 once connected or back to 0.
             if (transferDuringSynchroMode == false)
             {
-                ChangeStateTo(2); ;
+                ChangeStateTo(2);
             }
 
             result = serviceTools.Connect();
 
             if (transferDuringSynchroMode == false)
             {
-                ChangeStateTo(result ? 1u : 0u); ;
+                ChangeStateTo(result ? 1u : 0u);
             }
 
             return result;
@@ -747,7 +746,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.Communication
             if (result
                 && transferDuringSynchroMode == false)
             {
-                ChangeStateTo(0); ;
+                ChangeStateTo(0);
             }
 
             return result;

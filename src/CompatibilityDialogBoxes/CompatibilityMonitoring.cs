@@ -707,7 +707,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.CompatibilityDialogBoxes
             // combine results
             Int32 password = leftbyteValue + rightbyteValue;
 
-            return System.Convert.ToInt32(password); ;
+            return password;
          }
          #endregion CONVERSION
 
